@@ -1,0 +1,11 @@
+namespace CyleNia.ZenbeLio {
+    /// <summary>
+    /// Which reference point a timeout is measured from.
+    /// </summary>
+    public enum TimeoutType {
+        Close,
+        Open,
+        MinutesAfterEntry,
+        FutureClose
+    }
+}

@@ -1,0 +1,10 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace CyleNia.ZenbeLio.TradeWaveClient.Models
+{
+    public enum TradeWaveMAType
+    {
+        EMA,
+        SMA
+    }
+}
