@@ -76,6 +76,11 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         public event ConnectionCallback OnConnection;
 
+        /// <summary>
+        /// The status in which the lifecycle keeps a live connection to the server.
+        /// </summary>
+        public const ConnectionStatus TEST_STATUS = ConnectionStatus.Full;
+
 
         /// <summary>
         /// Create a TalkWithServer/TalkWithServerGrid (non-Streaming Alerts) if one does not
@@ -171,6 +176,15 @@ namespace CyleNia.ZenbeLio
         private volatile bool _endThread = false;
 
         /// <summary>
+        /// Reconnect backoff: the attempt count, when the next connection may start, and when the
+        /// current one started.
+        /// </summary>
+        private int _reconnectAttempt;
+        private DateTime _reconnectAt = DateTime.MinValue;
+        private DateTime _connectedAt;
+        private readonly Random _random = new Random();
+
+        /// <summary>
         /// This thread executes roughly once a second. 
         /// </summary>
         private void DoTimerThread()
@@ -189,9 +203,22 @@ namespace CyleNia.ZenbeLio
                         if ((null == _serverConnection) ||
                             (TalkWithServer.Status.Dead == _serverConnection.GetStatus()))
                         {
-                            // VerifyServerConnection checks the condition again under its lock, so
-                            // this unlocked test only avoids taking the lock on every pass.
-                            VerifyServerConnection();
+                            // After a connection dies, wait ReconnectBackoff.Delay before the next one;
+                            // attempts count from the last connection that lasted past MaxDelay.
+                            if (null != _serverConnection && DateTime.MinValue == _reconnectAt)
+                            {
+                                if (DateTime.Now - _connectedAt > ReconnectBackoff.MaxDelay)
+                                    _reconnectAttempt = 0;
+                                _reconnectAt = DateTime.Now + ReconnectBackoff.Delay(_reconnectAttempt++, _random.NextDouble());
+                            }
+                            if (DateTime.Now >= _reconnectAt)
+                            {
+                                _reconnectAt = DateTime.MinValue;
+                                _connectedAt = DateTime.Now;
+                                // VerifyServerConnection checks the condition again under its lock, so
+                                // this unlocked test only avoids taking the lock on every pass.
+                                VerifyServerConnection();
+                            }
                         }
                         break;
                 }

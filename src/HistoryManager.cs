@@ -318,7 +318,7 @@ namespace CyleNia.ZenbeLio
                             // After finished, a non-empty restart id gives MoreAvailable, which
                             // lets CanStart allow another page. The window is unregistered either
                             // way, so late messages for it are only counted.
-                            var newState = "" != _startId ? HistoryDisposition.MoreAvailable : HistoryDisposition.NoMoreData;
+                            var newState = "" != _startId ? HistoryDisposition.MoreAvailable : HistoryDisposition.Done;
                             reportChange = HistoryDisposition != newState;
                             HistoryDisposition = newState;
                             _manager._windows.Remove(_id);										
@@ -340,7 +340,7 @@ namespace CyleNia.ZenbeLio
 
             public bool CanStart()
             {
-                return HistoryDisposition.NotStarted == HistoryDisposition
+                return HistoryDisposition.NotSent == HistoryDisposition
                        || HistoryDisposition.MoreAvailable == HistoryDisposition;
             }
 

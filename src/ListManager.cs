@@ -400,7 +400,7 @@ namespace CyleNia.ZenbeLio
                     _sentRequests = _heldRequests;
                     _heldRequests = null;
                     _listManager._serverConnection.SendMessage(
-                        TalkWithServer.CreateMessageFromArray(cmd.ToArray()),
+                        TalkWithServer.CreateMessage(cmd.ToArray()),
                         Response);
                 }
             }
@@ -455,7 +455,7 @@ namespace CyleNia.ZenbeLio
                             onReturned = _onOnListReturned;
                             _onOnListReturned = null;
                             symbols = new HashSet<string>();
-                            var symbolsList = XmlHelper.Node(XmlHelper.Node(xmlDocument, 0), "SYMBOLS");
+                            XmlNode symbolsList = XmlHelper.Node(XmlHelper.Node(xmlDocument, 0), "SYMBOLS");
                             if (null != symbolsList)
                             {
                                 symbolsList = symbolsList.FirstChild;

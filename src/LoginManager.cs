@@ -308,19 +308,19 @@ namespace CyleNia.ZenbeLio
             switch (state)
             {
                 case "bad username":
-                    SetAccountStatus(AccountStatus.BadUsername);
+                    SetAccountStatus(AccountStatus.BadUserName);
                     break;
                 case "bad password":
                     SetAccountStatus(AccountStatus.BadPassword);
                     break;
                 case "require payment":
-                    SetAccountStatus(AccountStatus.UnpaidAccount);
+                    SetAccountStatus(AccountStatus.RequirePayment);
                     break;
                 case "another user":
                     SetAccountStatus(AccountStatus.AnotherUser);
                     break;
                 case "good":
-                    SetAccountStatus(AccountStatus.ValidMember, newNextPayment, newOddsMaker, null, user_id);
+                    SetAccountStatus(AccountStatus.Good, newNextPayment, newOddsMaker, null, user_id);
                     break;
                 case "future test drive":
                     SetAccountStatus(AccountStatus.FutureTestDrive, null, 0, testDriveStartDate);

@@ -890,7 +890,7 @@ namespace CyleNia.ZenbeLio
 
         private void OnConnect(ConnectionLifeCycle sender, TalkWithServer serverConnection)
         {
-            if (sender.Status != ConnectionStatus.Connected)
+            if (sender.Status != ConnectionLifeCycle.ConnectionStatus.Full)
                 return;
             _serverConnection = serverConnection;
             ResetCutOffTime();
@@ -899,7 +899,7 @@ namespace CyleNia.ZenbeLio
 
         private void OnTimer(ConnectionLifeCycle sender)
         {
-            if (sender.Status != ConnectionStatus.Connected)
+            if (sender.Status != ConnectionLifeCycle.ConnectionStatus.Full)
                 return;
             DateTime now = DateTime.Now;
             if (now >= _cutOffTime)

@@ -3,7 +3,6 @@ using System.Xml;
 using System;
 using CyleNia.ServerConnection;
 using CyleNia.MiscSupport;
-using CyleNia.ZenbeLio.HTTP;
 using CyleNia.XML;
 using System.Xml.XPath;
 using CyleNia.ZenbeLio.Configuration;
@@ -211,8 +210,7 @@ namespace CyleNia.ZenbeLio
 
     public delegate void InsidersReceived(List<InsiderTrade> trades);
     public delegate void GeneralInfoReceived(GeneralInfo sender);
-    public delegate void CompanyProfileReceived(CompanyProfileInfo companyProfileInfo);
-    public delegate void NewsReceived(CyleNia.ServerConnection.NewsManager.NewsItemsResponseModel newsResponse);
+    public delegate void NewsReceived(NewsManager.NewsItemsResponseModel newsResponse);
     public delegate void CachedImageAvailable();
     public delegate void HolidaysReceivedHandler(List<Holiday> holidays);
 }

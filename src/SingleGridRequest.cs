@@ -197,7 +197,7 @@ namespace CyleNia.ZenbeLio
         private Response PopulateResponseSymbolData(byte[] body)
         {
             var xd = XmlHelper.Get(body);
-            var xs = new XmlSerializer(typeof(SingleGridResponse));
+            var xs = new System.Xml.Serialization.XmlSerializer(typeof(SingleGridResponse));
 
             SingleGridResponse sgr = null;
 

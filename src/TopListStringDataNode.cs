@@ -1,6 +1,5 @@
 using System;
 using CyleNia.MiscSupport;
-using CyleNia.Serialization;
 
 namespace CyleNia.ZenbeLio
 {

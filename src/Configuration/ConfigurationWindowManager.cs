@@ -65,7 +65,7 @@ namespace CyleNia.ZenbeLio.Configuration
         private void LoadFromServerImpl()
         {
             Dictionary<string, byte[]> message;
-            if (ConfigurationType == ConfigurationType.Alert)
+            if (ConfigurationType == ConfigurationType.Alerts)
             {
                 message = TalkWithServer.CreateMessage(new object[]
                 {

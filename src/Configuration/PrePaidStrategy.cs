@@ -7,7 +7,6 @@ using CyleNia.XML;
 using Exchange = CyleNia.ZenbeLio.Configuration.Exchange;
 using Filter = CyleNia.ZenbeLio.Configuration.Filter;
 using SymbolList = CyleNia.ZenbeLio.Configuration.SymbolList;
-using SpecialSetting = CyleNia.ZenbeLio.Configuration.SpecialSetting;
 using IDisplayColumn = CyleNia.ZenbeLio.Configuration.IDisplayColumn;
 using CyleNia.ZenbeLio.Configuration;
 using System.Web;

@@ -1,4 +1,3 @@
-using CyleNia.ZenbeLio.Models;
 
 namespace CyleNia.ZenbeLio.TradeWaveClient.Models
 {

@@ -42,8 +42,8 @@ namespace CyleNia.ZenbeLio.TradeWaveClient.Models
         }
         public string MATypeToString()
         {
-            // Every value other than MAType_EMA gives "SMA".
-            return MAType == TradeWaveMAType.MAType_EMA ? "EMA" : "SMA";
+            // Every value other than EMA gives "SMA".
+            return MAType == TradeWaveMAType.EMA ? "EMA" : "SMA";
         }
     }
     public class TradeWaveSettingsModel

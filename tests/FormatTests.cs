@@ -1,0 +1,106 @@
+using System;
+using System.Drawing;
+using System.Globalization;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using CyleNia.MiscSupport;
+using CyleNia.ServerConnection;
+using CyleNia.ZenbeLio;
+using Xunit;
+
+namespace ZenbeLio.Tests
+{
+    /// <summary>The encodings that every job rests on: saved values, column XML, server text, requests.</summary>
+    public class FormatTests
+    {
+        private static object RoundTrip(object value)
+        {
+            var document = new XmlDocument();
+            var body = document.CreateElement("VALUE");
+            document.AppendChild(body);
+            XmlSerializer.Encode(value, body);
+            return XmlSerializer.Decode((XmlElement)new XmlDocument { InnerXml = document.OuterXml }.DocumentElement);
+        }
+
+        [Fact]
+        public void XmlSerializerRoundTripsEachValueType()
+        {
+            Assert.Equal(12345678901L, RoundTrip(12345678901L));
+            Assert.Equal(42, RoundTrip(42));
+            Assert.Equal(-0.125, RoundTrip(-0.125));
+            Assert.Equal("a \"quoted\" <text>", RoundTrip("a \"quoted\" <text>"));
+            Assert.Equal(Color.CornflowerBlue.ToArgb(), ((Color)RoundTrip(Color.CornflowerBlue)).ToArgb());
+            Assert.Null(RoundTrip(null));
+            var list = (DataNode.StaticList)RoundTrip(new DataNode.StaticList(new object[] { 1L, "x", 2.5 }));
+            Assert.Equal(new object[] { 1L, "x", 2.5 }, list.GetItems());
+            var factory = TransformationDataNode.GetFactory(TransformationDataNode.StringToDouble, ConstantDataNode.GetFactory("1.5"));
+            Assert.Equal(factory, RoundTrip(factory));
+            Assert.Throws<ArgumentException>(() => RoundTrip(new object()));
+        }
+
+        [Fact]
+        public void ColumnInfoReadsDefaultsAndFallsBackFromCulture()
+        {
+            var column = new XmlDocument { InnerXml = "<c_Price CODE=\"Price\" DESCRIPTION=\"Price\" DESCRIPTION_de=\"Preis\" FORMAT=\"2\" UNITS=\"$\"/>" }.DocumentElement;
+            var saved = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("de-DE");
+                var german = new ColumnInfo(column, "TEST_FORM");
+                Assert.Equal("Preis", german.Description);
+                Assert.Equal("$", german.Units);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-FR");
+                var info = new ColumnInfo(column, "TEST_FORM");
+                Assert.Equal("Price", info.Description);
+                Assert.Equal("c_Price", info.WireName);
+                Assert.Equal("Price", info.InternalCode);
+                Assert.Equal("2", info.Format);
+                Assert.True(info.DefaultVisible);
+                Assert.False(info.RealTimeUpdates);
+                Assert.Null(info.SizeHint);
+                Assert.Null(info.GradientInfo);
+                Assert.Equal(40, info.PreferredWidth);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = saved;
+            }
+        }
+
+        [Fact]
+        public void TransformationsParseGoodEmptyAndBadText()
+        {
+            Assert.Equal(ServerFormats.FromTimeT(1700000000), TransformationDataNode.StringToTime("1700000000"));
+            Assert.Equal(new DateTime(2023, 11, 14, 17, 13, 20), TransformationDataNode.StringToTime("1700000000"));
+            Assert.Null(TransformationDataNode.StringToTime(""));
+            Assert.Null(TransformationDataNode.StringToTime("soon"));
+            Assert.Null(TransformationDataNode.StringToTime(17L));
+            Assert.Equal(1234.5, TransformationDataNode.StringToDouble("1234.5"));
+            Assert.Null(TransformationDataNode.StringToDouble(""));
+            Assert.Null(TransformationDataNode.StringToDouble("1,5"));
+        }
+
+        [Fact]
+        public void CreateMessageEncodesPairs()
+        {
+            var saved = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                var message = TalkWithServer.CreateMessage("command", "x", "skip", null, "yes", true, "no", false,
+                    "price", 1.5, "count", 7, "when", new DateTime(2023, 11, 14, 17, 13, 20), "maybe", (DateTime?)null);
+                Assert.Equal(new[] { "command", "yes", "no", "price", "count", "when" }, message.Keys);
+                Assert.Equal("1", Encoding.UTF8.GetString(message["yes"]));
+                Assert.Equal("0", Encoding.UTF8.GetString(message["no"]));
+                Assert.Equal("1.5", Encoding.UTF8.GetString(message["price"]));
+                Assert.Equal("7", Encoding.UTF8.GetString(message["count"]));
+                Assert.Equal("1700000000", Encoding.UTF8.GetString(message["when"]));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = saved;
+            }
+        }
+    }
+}
