@@ -351,12 +351,13 @@ namespace StandIn
         private void Dispatch(Client client, Request request)
         {
             // Commands with a subcommand (journal_command, ai_feed_command ...) are looked up by
-            // "command/subcommand" first, then by the command alone.
+            // "command/subcommand" first, then by the command alone, then by "*/subcommand" (a
+            // subcommand that comes under whatever command name the caller passes).
             string command = request["command"] ?? "";
             Tuple<MethodInfo, CommandAttribute> handler;
             if (!_commands.TryGetValue(command + "/" + request["subcommand"], out handler) &&
                 !_commands.TryGetValue(command, out handler) &&
-                !_commands.TryGetValue("*", out handler))
+                !_commands.TryGetValue("*/" + request["subcommand"], out handler))
                 return;
             if (!handler.Item2.BeforeLogin && !client.LoggedIn)
                 return;
