@@ -1,0 +1,61 @@
+using System.Collections.Generic;
+
+namespace StandIn
+{
+    public class CatalogueAlert
+    {
+        public string Code;
+        /// <summary>"+" bullish, "-" bearish, "" neutral.</summary>
+        public string Direction;
+        public string Description;
+        public string QualityName;
+        public string QualityFormat;
+        /// <summary>The code of the alert that mirrors this one.</summary>
+        public string Flip;
+        public string Keywords;
+    }
+
+    public class CatalogueFilter
+    {
+        /// <summary>The market table column that the filter reads (MinX / MaxX filter X).</summary>
+        public string Code;
+        public string Description;
+        public string Units;
+        /// <summary>The code of the filter that mirrors this one.</summary>
+        public string Flip;
+        public string Keywords;
+    }
+
+    /// <summary>
+    /// The stand-in's small catalogue of alerts, filters and exchanges over the market table's
+    /// columns, for the config window, general info and the alert feeds.
+    /// </summary>
+    public static class Catalogue
+    {
+        public static readonly List<CatalogueAlert> Alerts = new List<CatalogueAlert>
+        {
+            new CatalogueAlert { Code = "NHP", Direction = "+", Description = "New high", QualityName = "Days", QualityFormat = "0", Flip = "NLP", Keywords = "high price" },
+            new CatalogueAlert { Code = "NLP", Direction = "-", Description = "New low", QualityName = "Days", QualityFormat = "0", Flip = "NHP", Keywords = "low price" },
+            new CatalogueAlert { Code = "GUP", Direction = "+", Description = "Gap up", QualityName = "Gap ($)", QualityFormat = "2", Flip = "GDN", Keywords = "gap open" },
+            new CatalogueAlert { Code = "GDN", Direction = "-", Description = "Gap down", QualityName = "Gap ($)", QualityFormat = "2", Flip = "GUP", Keywords = "gap open" },
+            new CatalogueAlert { Code = "HV", Direction = "", Description = "High volume", QualityName = "Ratio", QualityFormat = "1", Flip = null, Keywords = "volume" },
+        };
+
+        public static readonly List<CatalogueFilter> Filters = new List<CatalogueFilter>
+        {
+            new CatalogueFilter { Code = "Price", Description = "Price", Units = "$", Flip = null, Keywords = "price" },
+            new CatalogueFilter { Code = "FCD", Description = "Change from the close", Units = "$", Flip = "FCD", Keywords = "change price" },
+            new CatalogueFilter { Code = "FCP", Description = "Change from the close", Units = "%", Flip = "FCP", Keywords = "change percent" },
+            new CatalogueFilter { Code = "Vol", Description = "Volume today", Units = "Shares", Flip = null, Keywords = "volume" },
+        };
+
+        /// <summary>Exchange codes as the market table names them, with their descriptions.</summary>
+        public static readonly Dictionary<string, string> Exchanges = new Dictionary<string, string>
+        {
+            { "NASDAQ", "Nasdaq" },
+            { "NYSE", "New York Stock Exchange" },
+            { "ARCA", "NYSE Arca" },
+            { "TSX", "Toronto Stock Exchange" },
+        };
+    }
+}
