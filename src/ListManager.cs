@@ -450,7 +450,7 @@ namespace CyleNia.ZenbeLio
                     }
                     else
                     {
-                        if (_onOnListReturned != null)
+                        if (_onOnListReturned != null && _sentRequests.ListRequested)
                         {
                             onReturned = _onOnListReturned;
                             _onOnListReturned = null;

@@ -108,15 +108,14 @@ namespace CyleNia.ZenbeLio.Configuration
                     var categories = new HashSet<string>();
                     var categoriesAlerts = new HashSet<string>();
                     var categoriesFilters = new HashSet<string>();
-                    // Search targets are rebuilt on each load, but the flip dictionaries are not
-                    // cleared, so a second successful load would throw on a duplicate key in
-                    // _alertFlip.Add.
+                    // Search targets and the flip dictionaries are rebuilt on each load.
                     _searchTargets = new Dictionary<object, string[]>();
 
 
                     // Parse the alerts.
                     {
                         _alertsById.Clear();
+                        _alertFlip.Clear();
                         var list = new List<Alert>();
                         foreach (XmlElement xmlAlert in XmlHelper.Enum(XmlHelper.Node(XmlHelper.Node(XmlHelper.Node(xmlDocument, 0), "CONFIG"), "ALERT_TYPES")))
                         {
@@ -141,6 +140,7 @@ namespace CyleNia.ZenbeLio.Configuration
                     // Parse the filters
                     {
                         _filtersById.Clear();
+                        _filterFlip.Clear();
                         var list = new List<Filter>();
                         foreach (XmlElement xmlFilter in XmlHelper.Enum(XmlHelper.Node(XmlHelper.Node(XmlHelper.Node(xmlDocument, 0), "CONFIG"), "WINDOW_SPECIFIC_FILTERS")))
                         {

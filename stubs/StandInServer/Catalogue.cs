@@ -13,6 +13,8 @@ namespace StandIn
         /// <summary>The code of the alert that mirrors this one.</summary>
         public string Flip;
         public string Keywords;
+        /// <summary>The folder of the config window's strategies and the search category.</summary>
+        public string Category;
     }
 
     public class CatalogueFilter
@@ -23,7 +25,19 @@ namespace StandIn
         public string Units;
         /// <summary>The code of the filter that mirrors this one.</summary>
         public string Flip;
+        /// <summary>How values move to the partner: "-" negated, "%" around 100, "." 1 - x, "/" 1 / x, "+" as they are.</summary>
+        public string FlipType;
         public string Keywords;
+        /// <summary>The folder of the config window's strategies and the search category.</summary>
+        public string Category;
+    }
+
+    /// <summary>A column that can be shown but not filtered on.</summary>
+    public class CatalogueField
+    {
+        /// <summary>The market table column.</summary>
+        public string Code;
+        public string Description;
     }
 
     /// <summary>
@@ -34,19 +48,25 @@ namespace StandIn
     {
         public static readonly List<CatalogueAlert> Alerts = new List<CatalogueAlert>
         {
-            new CatalogueAlert { Code = "NHP", Direction = "+", Description = "New high", QualityName = "Days", QualityFormat = "0", Flip = "NLP", Keywords = "high price" },
-            new CatalogueAlert { Code = "NLP", Direction = "-", Description = "New low", QualityName = "Days", QualityFormat = "0", Flip = "NHP", Keywords = "low price" },
-            new CatalogueAlert { Code = "GUP", Direction = "+", Description = "Gap up", QualityName = "Gap ($)", QualityFormat = "2", Flip = "GDN", Keywords = "gap open" },
-            new CatalogueAlert { Code = "GDN", Direction = "-", Description = "Gap down", QualityName = "Gap ($)", QualityFormat = "2", Flip = "GUP", Keywords = "gap open" },
-            new CatalogueAlert { Code = "HV", Direction = "", Description = "High volume", QualityName = "Ratio", QualityFormat = "1", Flip = null, Keywords = "volume" },
+            new CatalogueAlert { Code = "NHP", Direction = "+", Description = "New high", QualityName = "Days", QualityFormat = "0", Flip = "NLP", Keywords = "high price", Category = "Highs and lows" },
+            new CatalogueAlert { Code = "NLP", Direction = "-", Description = "New low", QualityName = "Days", QualityFormat = "0", Flip = "NHP", Keywords = "low price", Category = "Highs and lows" },
+            new CatalogueAlert { Code = "GUP", Direction = "+", Description = "Gap up", QualityName = "Gap ($)", QualityFormat = "2", Flip = "GDN", Keywords = "gap open", Category = "Gaps" },
+            new CatalogueAlert { Code = "GDN", Direction = "-", Description = "Gap down", QualityName = "Gap ($)", QualityFormat = "2", Flip = "GUP", Keywords = "gap open", Category = "Gaps" },
+            new CatalogueAlert { Code = "HV", Direction = "", Description = "High volume", QualityName = "Ratio", QualityFormat = "1", Flip = null, Keywords = "volume", Category = "Volume" },
         };
 
         public static readonly List<CatalogueFilter> Filters = new List<CatalogueFilter>
         {
-            new CatalogueFilter { Code = "Price", Description = "Price", Units = "$", Flip = null, Keywords = "price" },
-            new CatalogueFilter { Code = "FCD", Description = "Change from the close", Units = "$", Flip = "FCD", Keywords = "change price" },
-            new CatalogueFilter { Code = "FCP", Description = "Change from the close", Units = "%", Flip = "FCP", Keywords = "change percent" },
-            new CatalogueFilter { Code = "Vol", Description = "Volume today", Units = "Shares", Flip = null, Keywords = "volume" },
+            new CatalogueFilter { Code = "Price", Description = "Price", Units = "$", Flip = null, Keywords = "price", Category = "Price" },
+            new CatalogueFilter { Code = "FCD", Description = "Change from the close", Units = "$", Flip = "FCD", FlipType = "-", Keywords = "change price", Category = "Price" },
+            new CatalogueFilter { Code = "FCP", Description = "Change from the close", Units = "%", Flip = "FCP", FlipType = "-", Keywords = "change percent", Category = "Price" },
+            new CatalogueFilter { Code = "Vol", Description = "Volume today", Units = "Shares", Flip = null, Keywords = "volume", Category = "Volume" },
+        };
+
+        public static readonly List<CatalogueField> DisplayOnlyFields = new List<CatalogueField>
+        {
+            new CatalogueField { Code = "D_Name", Description = "Company name" },
+            new CatalogueField { Code = "D_Exch", Description = "Exchange" },
         };
 
         /// <summary>Exchange codes as the market table names them, with their descriptions.</summary>
