@@ -55,7 +55,7 @@ namespace StandIn
                     settings.Filters.Add(pair);
                 else if (Catalogue.Exchanges.ContainsKey(key) && pair.Value == "on")
                     settings.Exchanges.Add(key);
-                else if (key.StartsWith("SL_") && pair.Value == "on")
+                else if (key.StartsWith("SL_") && key.All(System.Xml.XmlConvert.IsNCNameChar) && pair.Value == "on")
                     settings.SymbolLists.Add(key);
                 else if (key.StartsWith("show") && pair.Value != "")
                     settings.Columns.Add(pair.Value);
