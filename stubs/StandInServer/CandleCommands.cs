@@ -56,7 +56,7 @@ namespace StandIn
                     rowCount++;
             }
             int total = rowCount + Math.Max(0, request.Int("extra_row_count", 0));
-            DateTime since = DateTimeOffset.FromUnixTimeSeconds(TopListTable.Number(request["since"], 0L)).UtcDateTime;
+            long since = TopListTable.Number(request["since"], 0L);
             foreach (string symbol in (request["symbols"] ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 MarketRow row = Market.Find(symbol);
@@ -84,9 +84,8 @@ namespace StandIn
                 var csv = new StringBuilder(string.Join(",", names) + "\n");
                 for (int i = total - rowCount; i < total; i++)
                 {
-                    if (candles[i]["START"] < new DateTimeOffset(since).ToUnixTimeSeconds())
-                        continue;
-                    csv.Append(string.Join(",", names.Select(name => CandleTable.Cell(candles, i, name)))).Append("\n");
+                    if (candles[i]["START"] >= since)
+                        csv.Append(string.Join(",", names.Select(name => CandleTable.Cell(candles, i, name)))).Append("\n");
                 }
                 request.Reply("<API symbol=\"" + SecurityElement.Escape(symbol) + "\" type=\"result\">" + SecurityElement.Escape(csv.ToString()) + "</API>");
             }

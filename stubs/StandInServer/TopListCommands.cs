@@ -62,8 +62,6 @@ namespace StandIn
                 info.Append(TopListTable.ColumnXml(Market, code));
             info.Append("</COLUMNS></M>");
             bool history = settings["hist"] == "1";
-            object running = new object();
-            state.Windows[window] = running;
             Func<string> data = () =>
             {
                 long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -85,10 +83,9 @@ namespace StandIn
                 return;
             listen.Reply("<API>" + info + data() + "</API>");
             if (history)
-            {
-                state.Windows.TryRemove(window, out _);
                 return;
-            }
+            object running = new object();
+            state.Windows[window] = running;
             Repeat(TopListPeriod, () => !listen.Client.Closed && state.Listen == listen && state.Windows.TryGetValue(window, out object current) && current == running,
                 () => listen.Reply("<API>" + data() + "</API>"));
         }
