@@ -16,7 +16,7 @@ namespace CyleNia.ZenbeLio
     /// 
     /// This is information such as Employee count, Fiscal year end, Market cap.
     /// </summary>
-    public class CompanyProfileManager
+    public partial class CompanyProfileManager
     {
         private const string COMMAND = "command";
         private const string GET_COMPANY_REF_DATA = "get_company_ref_data";
@@ -27,7 +27,7 @@ namespace CyleNia.ZenbeLio
         private readonly ISendManager _sendManager;
         private IList<ColumnInformation> _cachedColumnInformation;
 
-        internal CompanyProfileManager(ISendManager sendManager)
+        public CompanyProfileManager(ISendManager sendManager)
         {
             _sendManager = sendManager;
             // The column list is read once here, and every lookup below uses this copy.

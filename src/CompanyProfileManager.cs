@@ -44,18 +44,9 @@ namespace CyleNia.ZenbeLio
     /// <summary>
     /// Requests company profiles from the server and reports them to listeners.
     /// </summary>
-    public class CompanyProfileManager
+    public partial class CompanyProfileManager
     {
-        /// <summary>
-        /// For sending the request.
-        /// </summary>
-        private Interfaces.ISendManager _sendManager;
-
         public event CompanyProfileReceived ProfileReceived;
-        public CompanyProfileManager(Interfaces.ISendManager sendManager)
-        {
-            _sendManager = sendManager;
-        }
         public void RequestNow(string symbol)
         {
             // Responses arrive through the Response callback and not as a return value.

@@ -1,0 +1,8 @@
+namespace CyleNia.ZenbeLio.Model
+{
+    public enum PRIORITY
+    {
+        NORMAL,
+        HIGH,
+    }
+}
