@@ -102,7 +102,9 @@ namespace CyleNia.ZenbeLio
             // _restartTime test in SendMessage false from here on.
             _restartTime = DateTime.MinValue.AddMilliseconds(750);
             _connection = serverConnection;
-            SendFromQueue(serverConnection);
+            // As on the timer, nothing is flushed before the account is Good.
+            if (_loginManager.AccountStatus == AccountStatus.Good)
+                SendFromQueue(serverConnection);
         }
 
         public bool isDemo()

@@ -72,7 +72,7 @@ namespace StandIn
         }
 
         [Command("money_machine_command/get_profile")]
-        private void GetProfile(Request request)
+        private void GetMoneyMachineProfile(Request request)
         {
             var book = request.Client.Account.State<MoneyMachineProfiles>("money_machine");
             lock (book)
@@ -303,11 +303,6 @@ namespace StandIn
         private static int AiScore(MarketRow row)
         {
             return (int)Math.Max(0, Math.Min(100, Math.Round(50 + 25 * Math.Abs(row.ChangePercent))));
-        }
-
-        private static string CsvField(string value)
-        {
-            return value.Contains(",") || value.Contains("\"") ? "\"" + value.Replace("\"", "\"\"") + "\"" : value;
         }
 
         [Command("ai_feed_command/ai_get_segments")]
