@@ -39,11 +39,11 @@ namespace CyleNia.MiscSupport
             return TimeZoneInfo.ConvertTimeFromUtc(Epoch.AddSeconds(timeT), ServerZone);
         }
 
-        /// <summary>A time in the server's zone as time_t.</summary>
+        /// <summary>A time as time_t; a time of unspecified kind is in the server's zone.</summary>
         public static long ToTimeT(this DateTime time)
         {
-            DateTime utc = time.Kind == DateTimeKind.Utc ? time
-                : TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), ServerZone);
+            DateTime utc = time.Kind != DateTimeKind.Unspecified ? time.ToUniversalTime()
+                : TimeZoneInfo.ConvertTimeToUtc(time, ServerZone);
             return (long)(utc - Epoch).TotalSeconds;
         }
 
