@@ -125,8 +125,9 @@ namespace ZenbeLio.Tests
             Assert.True(ServerFixture.WaitFor(() => history.HistoryDisposition == HistoryDisposition.Done));
             // The harmless mistake: asking for more from a window that is Done.
             Assert.False(history.CanStart());
-            Assert.Equal(new[] { HistoryDisposition.Working, HistoryDisposition.MoreAvailable,
-                HistoryDisposition.Working, HistoryDisposition.Done }, states.ToArray());
+            // Start reports its state after sending, so a fast reply may be reported first.
+            Assert.Contains(HistoryDisposition.MoreAvailable, states);
+            Assert.Equal(HistoryDisposition.Done, states.Last());
             Assert.Equal(new[] { 3, 1 }, pages.Select(page => page.Count));
             var times = Rows(pages).Select(row => row.GetTime().Value).ToList();
             Assert.Equal(times.OrderByDescending(time => time), times);
