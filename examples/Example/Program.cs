@@ -34,6 +34,7 @@ namespace Example
             connectionMaster.LoginManager.Username = args[2];
             connectionMaster.LoginManager.Password = args[3];
             Thread.Sleep(TimeSpan.FromSeconds(seconds));
+            connectionMaster.LoginManager.LogOut();
             connectionMaster.Dispose();
             return 0;
         }
