@@ -200,7 +200,6 @@ namespace CyleNia.XML
         public static XmlElement Node(this XmlNode node, string name) => XmlHelper.Node(node, name);
         public static string Property(this XmlNode node, string name, string defaultValue) => XmlHelper.Property(node, name, defaultValue);
         public static int Property(this XmlNode node, string name, int defaultValue) => XmlHelper.Property(node, name, defaultValue);
-        public static double Property(this XmlNode node, string name, double defaultValue) => XmlHelper.Property(node, name, defaultValue);
         public static bool Property(this XmlNode node, string name, bool defaultValue) => XmlHelper.Property(node, name, defaultValue);
     }
 }
