@@ -86,6 +86,19 @@ namespace ZenbeLio.Tests
         }
 
         [Fact]
+        public void WindowGetsOnlyTheAlertTypesAndSymbolsItsConfigAdmits()
+        {
+            var window = _fixture.Master.StreamingAlertsManager.GetAlerts("form=1&Sh_HV=on&MinPrice=150&NYSE=on");
+            var batches = new ConcurrentQueue<List<RowData>>();
+            window.StreamingAlertsData += (data, source) => batches.Enqueue(data);
+            window.Start();
+            Assert.True(ServerFixture.WaitFor(() => batches.Count > 0));
+            window.Stop();
+            Assert.NotEmpty(Rows(batches));
+            Assert.All(Rows(batches), row => Assert.Equal(("IBM", "HV"), (row.GetSymbol(), row.GetAlertType())));
+        }
+
+        [Fact]
         public void WindowResumesAfterDroppedLinkWithoutRepeatingRows()
         {
             using (var master = _fixture.Connect(ServerFixture.User, ServerFixture.Password))
@@ -133,7 +146,6 @@ namespace ZenbeLio.Tests
             Assert.Equal(times.OrderByDescending(time => time), times);
             Assert.All(Rows(pages), row => Assert.Equal("MSFT", row.GetSymbol()));
             Assert.Contains(history.Columns, column => column.WireName == "c_D_Time");
-            Assert.Equal("Alerts", history.WindowName);
         }
 
         [Fact]

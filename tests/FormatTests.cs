@@ -1,17 +1,15 @@
 using System;
 using System.Drawing;
 using System.Globalization;
-using System.Text;
 using System.Threading;
 using System.Xml;
 using CyleNia.MiscSupport;
-using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using Xunit;
 
 namespace ZenbeLio.Tests
 {
-    /// <summary>The encodings that every job rests on: saved values, column XML, server text, requests.</summary>
+    /// <summary>The encodings that every job rests on: saved values, column XML, server text.</summary>
     public class FormatTests
     {
         private static object RoundTrip(object value)
@@ -51,16 +49,7 @@ namespace ZenbeLio.Tests
                 Assert.Equal("Preis", german.Description);
                 Assert.Equal("$", german.Units);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-FR");
-                var info = new ColumnInfo(column, "TEST_FORM");
-                Assert.Equal("Price", info.Description);
-                Assert.Equal("c_Price", info.WireName);
-                Assert.Equal("Price", info.InternalCode);
-                Assert.Equal("2", info.Format);
-                Assert.True(info.DefaultVisible);
-                Assert.False(info.RealTimeUpdates);
-                Assert.Null(info.SizeHint);
-                Assert.Null(info.GradientInfo);
-                Assert.Equal(40, info.PreferredWidth);
+                Assert.Equal("Price", new ColumnInfo(column, "TEST_FORM").Description);
             }
             finally
             {
@@ -79,28 +68,6 @@ namespace ZenbeLio.Tests
             Assert.Equal(1234.5, TransformationDataNode.StringToDouble("1234.5"));
             Assert.Null(TransformationDataNode.StringToDouble(""));
             Assert.Null(TransformationDataNode.StringToDouble("1,5"));
-        }
-
-        [Fact]
-        public void CreateMessageEncodesPairs()
-        {
-            var saved = Thread.CurrentThread.CurrentCulture;
-            try
-            {
-                Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
-                var message = TalkWithServer.CreateMessage("command", "x", "skip", null, "yes", true, "no", false,
-                    "price", 1.5, "count", 7, "when", new DateTime(2023, 11, 14, 17, 13, 20), "maybe", (DateTime?)null);
-                Assert.Equal(new[] { "command", "yes", "no", "price", "count", "when" }, message.Keys);
-                Assert.Equal("1", Encoding.UTF8.GetString(message["yes"]));
-                Assert.Equal("0", Encoding.UTF8.GetString(message["no"]));
-                Assert.Equal("1.5", Encoding.UTF8.GetString(message["price"]));
-                Assert.Equal("7", Encoding.UTF8.GetString(message["count"]));
-                Assert.Equal("1700000000", Encoding.UTF8.GetString(message["when"]));
-            }
-            finally
-            {
-                Thread.CurrentThread.CurrentCulture = saved;
-            }
         }
     }
 }

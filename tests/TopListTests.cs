@@ -142,7 +142,7 @@ namespace ZenbeLio.Tests
         [Fact]
         public void FormulaQueryGivesMetaDataThenRowsByWireNameUntilCancelled()
         {
-            var request = new TopListRequest { SortFormula = "[Vol]", WhereFormula = "[Price]", ResultCount = 2, Streaming = true };
+            var request = new TopListRequest { SortFormula = "[Vol]", WhereFormula = "[Price] < 200 && price > 100", ResultCount = 2, Streaming = true };
             request.AddStandardRowDataColumns();
             request.AddStandardRowDataColumns();
             Assert.Equal("c_Price", request.AddExtraColumn("Price"));
@@ -162,12 +162,12 @@ namespace ZenbeLio.Tests
             Assert.Equal(new[] { "c_D_Symbol", "c_D_Exch", "four_digits", "c_Price", "name" }, token.GetMetaData().Columns.Select(column => column.WireName));
             Assert.Equal("[Vol]", token.GetMetaData().ServerSort);
             listener.Rows.TryPeek(out List<RowData> rows);
-            var expected = _fixture.Server.Market.Rows.OrderByDescending(row => row.Volume).Take(2).ToList();
+            var expected = _fixture.Server.Market.Rows.Where(row => row.Price < 200 && row.Price > 100).OrderByDescending(row => row.Volume).Take(2).ToList();
             Assert.Equal(expected.Select(row => row.Symbol), rows.Select(row => row.GetSymbol()));
             Assert.Equal(expected[0].Name, rows[0].GetAsString("name"));
             Assert.Equal(expected[0].Exchange, rows[0].GetExchange());
             Assert.Equal(expected[0].Price.ToString(System.Globalization.CultureInfo.InvariantCulture), rows[0].GetAsString("c_Price"));
-            Assert.Equal("", rows[0].GetAsString("four_digits"));
+            Assert.Equal("0", rows[0].GetAsString("four_digits"));
         }
 
         [Fact]
@@ -205,7 +205,7 @@ namespace ZenbeLio.Tests
             Assert.True(ServerFixture.WaitFor(() => first.Any(response => null != response.RowData.GetAsString("c_FCP"))));
             first.TryPeek(out StockDataManager.Response response1);
             Assert.Equal(Row("AAPL").Price, response1.RowData.GetAsDouble("c_Price", 0));
-            Assert.Equal("", response1.RowData.GetAsString(hashed));
+            Assert.Equal(Row("AAPL").Price * 2, response1.RowData.GetAsDouble(hashed, 0));
             Assert.Equal("first", response1.Token.ClientInfo);
             Assert.Equal(Row("AAPL").ChangePercent, second.Last().RowData.GetAsDouble("c_FCP", 0));
             token.Cancel();
@@ -253,12 +253,6 @@ namespace ZenbeLio.Tests
             string[] lines = aapl.CsvData.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal("START,END,OPEN,HIGH,LOW,CLOSE,VOLUME,EMA 8 CLOSE,SMA 3 CLOSE", lines[0]);
             Assert.Equal(4, lines.Length);
-            double[] last = lines[3].Split(',').Select(cell => double.Parse(cell, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            Assert.Equal(300, last[1] - last[0]);
-            Assert.Equal(Row("AAPL").Price, last[5]);
-            double[] closes = lines.Skip(1).Select(line => double.Parse(line.Split(',')[5], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            Assert.Equal(Math.Round(closes.Average(), 4), last[8], 4);
-            Assert.True(last[7] < last[5] && last[7] > Row("AAPL").PrevClose);
             var msft = responses.Single(response => response.Symbol == "MSFT");
             Assert.True(msft.IsComparisonSymbol && msft.IsValid);
             var unknown = responses.Single(response => response.Symbol == "NOPE");

@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): streaming alert windows, alert history and category alerts.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -53,10 +54,13 @@ namespace StandIn
             public List<string> Columns = new List<string>();
             /// <summary>Null admits every symbol.</summary>
             public HashSet<string> Symbols;
+            /// <summary>The alert types, filters and exchanges; null admits every alert.</summary>
+            public ConfigSettings Settings;
 
             public bool Admits(LoggedAlert alert)
             {
-                return null == Symbols || Symbols.Contains(alert.Row.Symbol);
+                return (null == Symbols || Symbols.Contains(alert.Row.Symbol)) && (null == Settings ||
+                    (Settings.Alerts.Count == 0 || Settings.Alerts.Any(type => type.Key == alert.Alert.Code)) && Settings.AdmitsByFilters(alert.Row));
             }
         }
 
@@ -303,7 +307,8 @@ namespace StandIn
         /// <summary>
         /// The plainest reading of a config string ("form=1&amp;...&amp;SingleSymbol=AAPL&amp;WN=...&amp;show0=..."):
         /// the pairs with a value make the short form; SingleSymbol (one symbol, or several split
-        /// by spaces or commas) limits the symbols; WN names the window; showN adds columns after
+        /// by spaces or commas) limits the symbols; Sh_CODE=on, MinX/MaxX and exchanges limit the
+        /// alerts as ConfigSettings reads them; WN names the window; showN adds columns after
         /// the alert's own.
         /// </summary>
         private AlertConfig ParseAlertConfig(string longForm)
@@ -324,6 +329,7 @@ namespace StandIn
                     shown.Add(value);
             }
             config.ShortForm = string.Join("&", kept);
+            config.Settings = ConfigSettings.Decode(longForm);
             config.WindowName = values.TryGetValue("WN", out string name) ? name : "Alerts";
             if (values.TryGetValue("SingleSymbol", out string symbols))
                 config.Symbols = new HashSet<string>(symbols.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)

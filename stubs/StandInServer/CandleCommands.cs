@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): chart candles.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

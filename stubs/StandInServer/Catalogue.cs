@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): its catalogue of alerts, filters and exchanges.
 using System.Collections.Generic;
 
 namespace StandIn

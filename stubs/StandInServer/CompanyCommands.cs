@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): company profiles, insider trades and news.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

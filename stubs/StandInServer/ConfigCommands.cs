@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): config strings, the config window and histograms.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -113,16 +114,7 @@ namespace StandIn
         /// <summary>True when the row passes the filters, exchanges and symbol lists.</summary>
         public bool Admits(MarketRow row, SymbolListStore lists)
         {
-            foreach (var filter in Filters)
-            {
-                if (!double.TryParse(filter.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double limit))
-                    continue;
-                if (!double.TryParse(row.Get(filter.Key.Substring(3)), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
-                    return false;
-                if (filter.Key.StartsWith("Min") ? value < limit : value > limit)
-                    return false;
-            }
-            if (Exchanges.Count > 0 && !Exchanges.Contains(row.Exchange))
+            if (!AdmitsByFilters(row))
                 return false;
             if (Mode == "single")
                 return StoredList.Normal(Symbol) == row.Symbol;
@@ -132,6 +124,21 @@ namespace StandIn
             lock (lists)
                 listed = SymbolLists.Any(code => lists.Lists.TryGetValue(ListId(code), out StoredList list) && list.Contains(row.Symbol));
             return Mode == "only" ? listed : !listed;
+        }
+
+        /// <summary>True when the row passes the Min/Max filters and the exchanges.</summary>
+        public bool AdmitsByFilters(MarketRow row)
+        {
+            foreach (var filter in Filters)
+            {
+                if (!double.TryParse(filter.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double limit))
+                    continue;
+                if (!double.TryParse(row.Get(filter.Key.Substring(3)), NumberStyles.Float, CultureInfo.InvariantCulture, out double value))
+                    return false;
+                if (filter.Key.StartsWith("Min") ? value < limit : value > limit)
+                    return false;
+            }
+            return Exchanges.Count == 0 || Exchanges.Contains(row.Exchange);
         }
 
         /// <summary>The id of an account's own list code SL_0_id; int.MinValue for any other code.</summary>

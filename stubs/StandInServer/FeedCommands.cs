@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): Money Machine profiles and the journal, performance and AI feeds.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

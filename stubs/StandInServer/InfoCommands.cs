@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): alert images, general info, holidays, market snapshots and heartbeats.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): symbol lists.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): login, special login and ping.
 using System;
 using System.Globalization;
 using System.Linq;

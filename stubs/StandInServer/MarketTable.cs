@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): its market-data table (market.csv).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -29,23 +30,23 @@ namespace StandIn
         }
 
         /// <summary>
-        /// A column by its code (D_Symbol, D_Name, D_Exch, Price, Vol, FCD, FCP ...), as text;
-        /// null for a code the table doesn't have.
+        /// A column by its code in any case (D_Symbol, D_Name, D_Exch, Price, Vol, FCD, FCP ...), as
+        /// text; null for a code the table doesn't have.
         /// </summary>
         public string Get(string code)
         {
-            switch (code)
+            switch ((code ?? "").ToUpperInvariant())
             {
-                case "D_Symbol": case "Symbol": return Symbol;
-                case "D_Name": case "Name": return Name;
-                case "D_Exch": case "Exchange": return Exchange;
-                case "Price": case "Last": return Text(Price);
-                case "PrevClose": case "Close": return Text(PrevClose);
-                case "Vol": case "Volume": return Volume.ToString(CultureInfo.InvariantCulture);
-                case "FCD": case "Change": return Text(Change);
-                case "FCP": case "ChangePercent": return Text(ChangePercent);
-                case "Country": return Country;
-                case "Website": return Website;
+                case "D_SYMBOL": case "SYMBOL": return Symbol;
+                case "D_NAME": case "NAME": return Name;
+                case "D_EXCH": case "EXCHANGE": return Exchange;
+                case "PRICE": case "LAST": return Text(Price);
+                case "PREVCLOSE": case "CLOSE": return Text(PrevClose);
+                case "VOL": case "VOLUME": return Volume.ToString(CultureInfo.InvariantCulture);
+                case "FCD": case "CHANGE": return Text(Change);
+                case "FCP": case "CHANGEPERCENT": return Text(ChangePercent);
+                case "COUNTRY": return Country;
+                case "WEBSITE": return Website;
                 default: return null;
             }
         }

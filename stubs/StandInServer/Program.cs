@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): its console start.
 using System;
 using System.Threading;
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the service's server (see StandInServer.cs): top list windows and formula queries.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -6,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Security;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 
@@ -97,9 +99,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// A formula query: each extra column (wire=formula, URL-encoded) is evaluated per row; a
-        /// formula [CODE] reads that column of the market table, a number is itself, anything else
-        /// is empty. where_formula keeps the rows whose value is neither empty nor 0, sort_formula
+        /// A formula query: each extra column (wire=formula, URL-encoded) is evaluated per row
+        /// (TopListTable.Evaluate). where_formula keeps the rows whose value is neither empty nor 0, sort_formula
         /// puts the largest first, result_count cuts, single_symbol gives exactly that symbol's row.
         /// The info comes first unless skip_metadata; streaming=1 repeats the data every
         /// TopListPeriod until ms_top_list_stop.
@@ -166,13 +167,75 @@ namespace StandIn
     /// <summary>Rows, columns and formulas of the top lists, over the market table.</summary>
     public static class TopListTable
     {
-        /// <summary>[CODE] reads the column, a number is itself, anything else is empty.</summary>
+        private static readonly string[][] Operators =
+        {
+            new[] { "||", "or" }, new[] { "&&", "and" }, new[] { "<", "<=", ">", ">=", "=", "!=" }, new[] { "+", "-" }, new[] { "*", "/" }
+        };
+
+        /// <summary>
+        /// A formula over the row: fields ([Price] or price, any case), numbers, + - * /,
+        /// comparisons (1 or 0), &amp;&amp; || (and, or) and parentheses. A lone field is its text;
+        /// a formula that can't be computed is empty.
+        /// </summary>
         public static string Evaluate(MarketRow row, string formula)
         {
-            formula = (formula ?? "").Trim();
-            if (formula.Length > 2 && formula[0] == '[' && formula[formula.Length - 1] == ']')
-                return row.Get(formula.Substring(1, formula.Length - 2)) ?? "";
-            return double.TryParse(formula, NumberStyles.Float, CultureInfo.InvariantCulture, out _) ? formula : "";
+            List<string> tokens = Regex.Matches(formula ?? "", @"\[[^\]]*\]|[A-Za-z_]\w*|\d*\.?\d+|[<>!=]=|&&|\|\||\S")
+                .Cast<Match>().Select(match => match.Value).ToList();
+            if (tokens.Count == 1 && null != Field(row, tokens[0]))
+                return Field(row, tokens[0]);
+            int position = 0;
+            double value = Operation(row, tokens, ref position, 0);
+            return position == tokens.Count && !double.IsNaN(value) && !double.IsInfinity(value) ? MarketRow.Text(value) : "";
+        }
+
+        /// <summary>The operations of one precedence level and the levels above it, from tokens[position] on.</summary>
+        private static double Operation(MarketRow row, List<string> tokens, ref int position, int level)
+        {
+            if (level == Operators.Length)
+                return Operand(row, tokens, ref position);
+            double left = Operation(row, tokens, ref position, level + 1);
+            while (position < tokens.Count && Operators[level].Contains(tokens[position].ToLowerInvariant()))
+            {
+                string operation = tokens[position++].ToLowerInvariant();
+                double right = Operation(row, tokens, ref position, level + 1);
+                if (double.IsNaN(left) || double.IsNaN(right))
+                    left = double.NaN;
+                else
+                    switch (operation)
+                    {
+                        case "||": case "or": left = left != 0 || right != 0 ? 1 : 0; break;
+                        case "&&": case "and": left = left != 0 && right != 0 ? 1 : 0; break;
+                        case "<": left = left < right ? 1 : 0; break;
+                        case "<=": left = left <= right ? 1 : 0; break;
+                        case ">": left = left > right ? 1 : 0; break;
+                        case ">=": left = left >= right ? 1 : 0; break;
+                        case "=": left = left == right ? 1 : 0; break;
+                        case "!=": left = left != right ? 1 : 0; break;
+                        case "+": left += right; break;
+                        case "-": left -= right; break;
+                        case "*": left *= right; break;
+                        default: left /= right; break;
+                    }
+            }
+            return left;
+        }
+
+        /// <summary>A number, a numeric field, a negated operand or a formula in parentheses; NaN for anything else.</summary>
+        private static double Operand(MarketRow row, List<string> tokens, ref int position)
+        {
+            string token = position < tokens.Count ? tokens[position++] : "";
+            if (token == "-")
+                return -Operand(row, tokens, ref position);
+            if (token != "(")
+                return Number(Field(row, token) ?? token, double.NaN);
+            double value = Operation(row, tokens, ref position, 0);
+            return position < tokens.Count && tokens[position++] == ")" ? value : double.NaN;
+        }
+
+        /// <summary>The column that a token names ([Price] or price, any case), or null.</summary>
+        private static string Field(MarketRow row, string token)
+        {
+            return row.Get(token.Length > 2 && token[0] == '[' && token[token.Length - 1] == ']' ? token.Substring(1, token.Length - 2) : token);
         }
 
         public static bool IsFalse(string value)
