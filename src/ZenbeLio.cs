@@ -209,8 +209,7 @@ namespace CyleNia.ZenbeLio
 
             try
             {
-                var Response = (HttpWebResponse)Request.GetResponse();
-
+                using (var Response = (HttpWebResponse)Request.GetResponse())
                 if (Response.StatusCode == HttpStatusCode.OK)
                 {
                     Stream ReceiveStream = Response.GetResponseStream();

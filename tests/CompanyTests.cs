@@ -176,8 +176,12 @@ namespace ZenbeLio.Tests
                 var google = new GoogleNews { ExcludedNewsSources = new List<string> { "Daily Ledger" } };
                 var answers = new ConcurrentQueue<NewsManager.NewsItemsResponseModel>();
                 google.NewsReceivedEvent += answer => answers.Enqueue(answer);
-                google.GetNewsAsync("Apple Inc.", GoogleNews.Exchange.NASD, "AAPL");
-                Assert.True(ServerFixture.WaitFor(() => answers.Count == 1));
+                // Each call closes its response, so a third call in the process still gets a connection.
+                for (int call = 1; call <= 3; call++)
+                {
+                    google.GetNewsAsync("Apple Inc.", GoogleNews.Exchange.NASD, "AAPL");
+                    Assert.True(ServerFixture.WaitFor(() => answers.Count == call));
+                }
                 answers.TryPeek(out var answer);
                 List<NewsManager.NewsItem> items = answer.Items;
                 Assert.Equal(3, items.Count);

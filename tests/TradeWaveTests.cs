@@ -45,21 +45,23 @@ namespace ZenbeLio.Tests
             var verdict = TradeWaveRules.Evaluate(longRequest, up.Close.Value, up.FastValue.Value, up.SlowValue.Value);
             Assert.True(verdict.IsValid && verdict.CanEnter && !verdict.CanExit);
 
-            var shortRequest = new TradeWaveRequestModel
+            // A short measures both filters in its own direction: each lets one through and refuses another.
+            foreach (var (gap, top, enters) in new (double?, double?, bool)[] { (0.05, null, true), (100, null, false), (null, 5, true), (null, 0.05, false) })
             {
-                Symbol = "MSFT", Timeframe = ChartTimeframe.FiveMinute, CloudNumber = 2, Direction = TradeWaveDirection.Short,
-                EntryCloseAboveTop = true, DifferenceBetweenBands = 100
-            };
-            var down = Signal(shortRequest);
-            Assert.True(down.IsValid);
-            Assert.Equal(412.10, down.Close);
-            Assert.True(down.FastValue < down.SlowValue);
-            Assert.Equal("orange", down.WaveColor);
-            Assert.False(down.CanEnter);
-            Assert.False(down.CanExit);
-            verdict = TradeWaveRules.Evaluate(shortRequest, down.Close.Value, down.FastValue.Value, down.SlowValue.Value);
-            Assert.False(verdict.CanEnter);
-            Assert.StartsWith("bands $", verdict.SkipReason);
+                var shortRequest = new TradeWaveRequestModel
+                {
+                    Symbol = "MSFT", Timeframe = ChartTimeframe.FiveMinute, CloudNumber = 2, Direction = TradeWaveDirection.Short,
+                    EntryCloseAboveTop = true, DifferenceBetweenBands = gap, DifferenceAboveTop = top
+                };
+                var down = Signal(shortRequest);
+                Assert.True(down.IsValid);
+                Assert.Equal(412.10, down.Close);
+                Assert.True(down.FastValue < down.SlowValue);
+                Assert.Equal("orange", down.WaveColor);
+                Assert.Equal(enters, down.CanEnter);
+                Assert.False(down.CanExit);
+                Assert.Equal(enters, TradeWaveRules.Evaluate(shortRequest, down.Close.Value, down.FastValue.Value, down.SlowValue.Value).CanEnter);
+            }
         }
 
         [Fact]

@@ -272,21 +272,26 @@ namespace CyleNia.ServerConnection
                 Die("Unable to connect: " + e.Message);
                 return;
             }
-            List<byte[]> unsent;
-            lock (_mutex)
+            // The stream's lock is held from publishing it until the frames queued while
+            // connecting are written, so no other send can overtake them.
+            lock (stream)
             {
-                if (_status == Status.Dead)
+                List<byte[]> unsent;
+                lock (_mutex)
                 {
-                    stream.Dispose();
-                    return;
+                    if (_status == Status.Dead)
+                    {
+                        stream.Dispose();
+                        return;
+                    }
+                    _stream = stream;
+                    _status = Status.CONNECTED;
+                    unsent = new List<byte[]>(_unsent);
+                    _unsent.Clear();
                 }
-                _stream = stream;
-                _status = Status.CONNECTED;
-                unsent = new List<byte[]>(_unsent);
-                _unsent.Clear();
+                foreach (byte[] frame in unsent)
+                    Write(stream, frame);
             }
-            foreach (byte[] frame in unsent)
-                Write(stream, frame);
             try
             {
                 while (true)

@@ -110,9 +110,10 @@ namespace CyleNia.TIProGUI
             if (hasDifferenceAtTopEnabled)
             {
                 double priceUsedForTopCalculation = isLong ? fast.Value : slow.Value; //only looking at the top of a long wave. Shorts are looking at the bottom.
-                // Percent distance of close from the reference band, signed; for example close 105
-                // against fast 100 gives 5, and close 95 gives -5.
-                differenceAtTopFound = (close - priceUsedForTopCalculation) / priceUsedForTopCalculation * 100;
+                // Percent distance of close past the reference band in the request's direction
+                // (band - close for a short); for example a long's close 105 against fast 100 gives
+                // 5, and close 95 gives -5.
+                differenceAtTopFound = (isLong ? close - priceUsedForTopCalculation : priceUsedForTopCalculation - close) / priceUsedForTopCalculation * 100;
                 // Only the size of the configured limit counts, so -2 and 2 both mean 2 percent.
                 differenceAtTopNeeded = Math.Abs(requestModel.DifferenceAboveTop.Value);
 
@@ -127,9 +128,9 @@ namespace CyleNia.TIProGUI
 
             if (hasDifferenceBetweenBands)
             {
-                // Signed gap between the bands; for example fast 101 and slow 100 gives 1 on a
-                // long wave and -1 against a short wave's bands.
-                distanceFound = fast.Value - slow.Value;
+                // Signed gap between the bands in the request's direction (slow - fast for a
+                // short); for example fast 101 and slow 100 gives 1 on a long wave and -1 on a short.
+                distanceFound = isLong ? fast.Value - slow.Value : slow.Value - fast.Value;
                 distanceNeeded = Math.Abs(requestModel.DifferenceBetweenBands.Value);
                 responseModel.DifferenceBetweenBands = Math.Abs(distanceFound);
             }
