@@ -116,26 +116,25 @@ namespace CyleNia.ZenbeLio
         }
 
         /// <summary>
-        /// If a row throws, the rows already kept are returned and the rest of the batch is
-        /// dropped.
+        /// If a row throws, that row is dropped and the rest of the batch is still processed.
         /// </summary>
         private List<RowData> ProcessData(List<RowData> rowData)
         {
             var data = new List<RowData>();
 
-            try
+            foreach (var row in rowData)
             {
-                foreach (var row in rowData)
+                try
                 {
                     if (!IsNoRepeat(row))
                     {
                         data.Add(row);
                     }
                 }
-            }
-            catch 
-            {
-                //ignored    
+                catch 
+                {
+                    //ignored    
+                }
             }
 
             return data;
@@ -147,7 +146,7 @@ namespace CyleNia.ZenbeLio
                 return false;
 
             var symbol = CommonAlertFields.GetSymbol(rowData);
-            // An alert with no time throws here, which ends processing of its batch.
+            // An alert with no time throws here, which drops that row.
             var currentAlertTime = CommonAlertFields.GetTime(rowData).Value;
 
             if (!_symbolDelayTable.ContainsKey(symbol))

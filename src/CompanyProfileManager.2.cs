@@ -168,11 +168,11 @@ namespace CyleNia.ZenbeLio
                     var values = new Dictionary<string, string>();
                     values.Add(dictionary.ColumnHeaderName, dictionary.GetValueBy(reader[ColumnInformation.SYMBOL.InternalName]));
 
-                    // The loop copies every field except the last one in each record.
-                    for (int i = 0; i < reader.FieldCount - 1; i++)
+                    // The loop copies every field in each record.
+                    for (int i = 0; i < reader.FieldCount; i++)
                     {
-                        // Any exception, such as a duplicate key in values, stops parsing. Rows
-                        // added before that point are kept, and the partial result is returned.
+                        // Any exception, such as a duplicate key in values, stops parsing, and
+                        // the method returns null.
                         values.Add(ColumnInformation.FindByExactColumn(reader.GetFieldHeaders()[i], _cachedColumnInformation)?.FormattedName ?? reader.GetFieldHeaders()[i], reader[i]);
                     }
 
@@ -184,6 +184,7 @@ namespace CyleNia.ZenbeLio
             }
             catch
             {
+                answer = null;
             }
 
             return answer;

@@ -122,16 +122,19 @@ namespace CyleNia.ZenbeLio
                 LastResponseGood = true;
                 _lastGoodResponseTime = DateTime.Now;
                 // The handler is copied to a local before the null check so the check and the call
-                // use the same delegate. Handler exceptions are swallowed so a faulty subscriber
-                // cannot break response handling.
+                // use the same delegate. Each subscriber's exceptions are swallowed so a faulty
+                // subscriber cannot break response handling or the later subscribers.
                 var tmp = Received;
                 if (null != tmp)
                 {
-                    try
+                    foreach (GeneralInfoReceived handler in tmp.GetInvocationList())
                     {
-                        tmp(this);
+                        try
+                        {
+                            handler(this);
+                        }
+                        catch { }
                     }
-                    catch { }
                 }
             }
         }

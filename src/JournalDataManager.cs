@@ -109,8 +109,13 @@ namespace CyleNia.ZenbeLio
                     return;
                 }
                 
-                // The account list is rebuilt before the window id check. A reply meant for
-                // another window still replaces this one's list, but no event is raised.
+                // An empty window_id counts as a broadcast and is delivered to every window.
+                if (windowId != "" && windowId != _id)
+                {
+                    return;
+                }
+
+                // The account list is rebuilt only for a reply meant for this window.
                 _availableAccounts.Clear();
                 var count = XmlHelper.Property(data, "count", 0);
 
@@ -124,11 +129,6 @@ namespace CyleNia.ZenbeLio
                     }
                 }
 
-                // An empty window_id counts as a broadcast and is delivered to every window.
-                if (windowId != "" && windowId != _id)
-                {
-                    return;
-                }
                 JournalAccountsReceived?.Invoke(_availableAccounts, windowId);
             }
 

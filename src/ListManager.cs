@@ -104,6 +104,7 @@ namespace CyleNia.ZenbeLio
         void SendDeleteAllNow()
         {
             _needToSendDeleteAll = false;
+            _sentDeleteAll = true;
             _serverConnection.SendMessage(
                 TalkWithServer.CreateMessage(new object[] { "command", "delete_all_lists" }),
                 DeleteAllResponse);
@@ -600,14 +601,21 @@ namespace CyleNia.ZenbeLio
                     return;
 
                 _checkForWorkInProgress = true;
-                CheckForWorkImpl();
-                _checkForWorkInProgress = false;
+                try
+                {
+                    CheckForWorkImpl();
+                }
+                finally
+                {
+                    _checkForWorkInProgress = false;
+                }
             }
         }
 
         void CheckForWorkImpl()
         {
-            if (_recentError)
+            // Nothing is sent before the first connection exists; the timer sends it then.
+            if (_recentError || null == _serverConnection)
                 return;
 
             // While delete_all_lists is waiting for an answer, no per-list updates are sent. This

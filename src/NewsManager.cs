@@ -187,6 +187,7 @@ namespace CyleNia.ZenbeLio
             catch (Exception exception)
             {
                 var message = exception.Message;
+                TILogger.Warning($"[{symbol}] NewsManager web API request failed: {message}");
             }
 
             // Any HTTP failure, error status or exception ends up as an empty model with a null

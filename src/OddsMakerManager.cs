@@ -745,9 +745,10 @@ namespace CyleNia.ZenbeLio
                 string windowId = XmlHelper.Property(node, "window_id", "");
                 if (type != "journal_accounts")
                     return;
+                if (windowId != "" && windowId != _id)
+                    return;
                 // The account list is rebuilt from name1 up to name{count}, with empty names
-                // skipped, before the window check. Replies meant for another window still refresh
-                // this list but raise no event.
+                // skipped, only for a reply meant for this window.
                 _availableAccounts.Clear();
                 int count = XmlHelper.Property(node, "count", 0);
                 for (int i = 1; i <= count; i++)
@@ -756,8 +757,6 @@ namespace CyleNia.ZenbeLio
                     if (account != "")
                         _availableAccounts.Add(account);
                 }
-                if (windowId != "" && windowId != _id)
-                    return;
                 JournalAccountsReceived?.Invoke(_availableAccounts, windowId);
             }
 

@@ -169,11 +169,11 @@ namespace CyleNia.ZenbeLio
             if (_callBack == null)
                 return;
 
-            // A null body is treated as a lost stream. The same message is queued again, without
-            // the cancel token, and the per-symbol count restarts at zero.
+            // A null body is treated as a lost stream. The same message is queued again, streaming
+            // and with the same cancel token, and the per-symbol count restarts at zero.
             if (body == null)
             {
-                _sendManager.SendMessage(_message, GetDataResponse);
+                _sendManager.SendMessage(_message, GetDataResponse, true, null, _cancelTokenForMessageRequests);
                 CallbackCount = 0;
                 return;
             }

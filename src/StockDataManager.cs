@@ -29,7 +29,7 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         public static string MakeRowDataKey(string formula)
         {
-            if (formula.Length > 1 && formula[0] == '[' && formula[formula.Length - 1] == ']')
+            if (formula.Length > 2 && formula[0] == '[' && formula[formula.Length - 1] == ']')
             {
                 string tmp = formula.Substring(1, formula.Length - 2);
                 bool noGood = false;
@@ -207,6 +207,8 @@ namespace CyleNia.ZenbeLio
 
             public readonly Action<Response> Callback;
             public readonly StockDataManager Owner;
+            /// <summary>The subscribing thread's context, taken when Subscribe creates the token.</summary>
+            public readonly SynchronizationContext Context = SynchronizationContext.Current;
 
             /// <summary>
             /// The lookup happens on the worker thread because _allRequests is only touched there.
@@ -410,7 +412,12 @@ namespace CyleNia.ZenbeLio
                         Response response = new Response();
                         response.RowData = rowData;
                         response.Token = userRequest;
-                        userRequest.Callback(response);
+                        // The callback runs on the context of the thread that subscribed (the GUI
+                        // thread), or here when that thread had none.
+                        if (null == userRequest.Context)
+                            userRequest.Callback(response);
+                        else
+                            userRequest.Context.Post(state => { try { userRequest.Callback(response); } catch (Exception) { } }, null);
                     }
                     catch (Exception)
                     {

@@ -200,9 +200,9 @@ namespace CyleNia.ZenbeLio
             {
                 // With an exchange, the query asks for either the quoted "EXCHANGE:SYMBOL" or the
                 // quoted company name, joined by "|".
-                req += sExchange + symbol + "\"|\"";
+                req += sExchange + Uri.EscapeDataString(symbol) + "\"|\"";
             }
-            req += coName + "\"&output=rss";
+            req += Uri.EscapeDataString(coName) + "\"&output=rss";
 
             var Request = (HttpWebRequest)WebRequest.Create(req);
             Request.Method = "GET";

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using CyleNia.ServerConnection;
 using CyleNia.ZenbeLio;
 using CyleNia.ZenbeLio.Configuration;
 using StandIn;
@@ -236,9 +237,15 @@ namespace ZenbeLio.Tests
         {
             _fixture.Server.AddAccount("lists", "pw");
             _fixture.Server.MarkPaid("lists");
-            using (var master = _fixture.Connect("lists", "pw"))
+            using (var master = new ConnectionMaster())
             {
+                // A list edited before the connection exists goes out once it does.
+                master.ListManager.Find(3).AddSymbol("ibm");
+                master.ConnectionBase.ConnectionFactory = new TcpConnectionFactory("127.0.0.1", _fixture.Server.Port);
+                master.LoginManager.Username = "lists";
+                master.LoginManager.Password = "pw";
                 Assert.True(ServerFixture.WaitFor(() => master.LoginManager.AccountStatus == AccountStatus.Good));
+                Assert.Equal(new[] { "IBM" }, Request(master.ListManager.Find(3)));
                 foreach (int id in new[] { 1, 2 })
                 {
                     var list = master.ListManager.Find(id);
@@ -246,7 +253,7 @@ namespace ZenbeLio.Tests
                     list.AddSymbol("AAPL");
                     Request(list);
                 }
-                Assert.Equal(2, ListOfLists(master.ListManager).Count);
+                Assert.Equal(3, ListOfLists(master.ListManager).Count);
                 master.ListManager.DeleteAll();
                 Assert.Empty(ListOfLists(master.ListManager));
             }

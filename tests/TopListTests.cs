@@ -31,6 +31,26 @@ namespace ZenbeLio.Tests
             return _fixture.Server.Market.Find(symbol);
         }
 
+        /// <summary>A GUI thread's context as far as Post goes: runs the work with itself as the current context.</summary>
+        private class PostingContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback work, object state)
+            {
+                ThreadPool.QueueUserWorkItem(unused =>
+                {
+                    SetSynchronizationContext(this);
+                    try
+                    {
+                        work(state);
+                    }
+                    finally
+                    {
+                        SetSynchronizationContext(null);
+                    }
+                });
+            }
+        }
+
         /// <summary>Counts the fixture master's replies to requests that match, while it runs.</summary>
         private int CountReplies(Func<Dictionary<string, byte[]>, bool> match, Action run)
         {
@@ -208,6 +228,16 @@ namespace ZenbeLio.Tests
             Assert.Equal(Row("AAPL").Price * 2, response1.RowData.GetAsDouble(hashed, 0));
             Assert.Equal("first", response1.Token.ClientInfo);
             Assert.Equal(Row("AAPL").ChangePercent, second.Last().RowData.GetAsDouble("c_FCP", 0));
+            // Callbacks run on the context of the thread that subscribed.
+            var gui = new PostingContext();
+            var contexts = new ConcurrentQueue<SynchronizationContext>();
+            SynchronizationContext before = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(gui);
+            StockDataManager.Token onGui = manager.Subscribe(response => contexts.Enqueue(SynchronizationContext.Current), null, "IBM", "[Price]");
+            SynchronizationContext.SetSynchronizationContext(before);
+            Assert.True(ServerFixture.WaitFor(() => contexts.Count > 0));
+            Assert.All(contexts, context => Assert.Same(gui, context));
+            onGui.Cancel();
             token.Cancel();
             Thread.Sleep(500);
             int firstCount = first.Count, secondCount = second.Count;
@@ -258,6 +288,9 @@ namespace ZenbeLio.Tests
             var unknown = responses.Single(response => response.Symbol == "NOPE");
             Assert.False(unknown.IsValid);
             Assert.Equal("", unknown.CsvData);
+            // A dropped link sends the request again, still streaming, so every symbol answers again.
+            _fixture.Server.DropClients();
+            Assert.True(ServerFixture.WaitFor(() => responses.Count == 6, 30));
             request.Abort();
         }
 

@@ -94,12 +94,13 @@ namespace CyleNia.ZenbeLio.Configuration
         }
 
         /// <summary>
-        /// Runs when the server answers. Any exception while parsing counts as a failure and leads
-        /// to a retry; the message is kept only in a local variable.
+        /// Runs when the server answers. A lost connection leads to a retry; an answer that fails
+        /// to parse is logged and not asked for again.
         /// </summary>
         private void Response(byte[] body, object userState)
         {
             bool success = false;
+            string error = "no XML";
             try
             {
                 XmlDocument xmlDocument = XmlHelper.Get(body);
@@ -246,7 +247,7 @@ namespace CyleNia.ZenbeLio.Configuration
             }
             catch (Exception e)
             {
-                var error = e.Message;
+                error = e.Message;
             }
 
             // Once abandoned, a late response neither sets Loaded, calls back nor retries, which
@@ -261,11 +262,17 @@ namespace CyleNia.ZenbeLio.Configuration
                     _onLoaded(this);
                 }
             }
+            else if (null == body)
+            {
+                // A lost connection sends the same request again; it goes out once a new
+                // connection is up.
+                LoadFromServerImpl();
+            }
             else
             {
-                // A failed or unparsable response sends the same request again with no delay or
-                // limit, so a server that keeps failing keeps this loop running.
-                LoadFromServerImpl();
+                // An answer that cannot be parsed would come back the same, so it is not asked
+                // for again.
+                CyleNia.Logging.TILogger.Warning("ConfigurationWindowManager could not read the server's answer: " + error);
             }
         }
 
@@ -643,8 +650,8 @@ namespace CyleNia.ZenbeLio.Configuration
         }
 
         /// <summary>
-        /// Only 0 and decimals strictly between 0 and 1 can be flipped, so 0.25 becomes 0.75. Any
-        /// other integer, including 1, gives "".
+        /// Only 0 and decimals strictly between 0 and 1 can be flipped, so 0.25 becomes 0.75 and 0
+        /// becomes 1. Any other integer, including 1, gives "".
         /// </summary>
         private static string ComputeDecimalFlip(string partnerValue)
         {
@@ -652,14 +659,14 @@ namespace CyleNia.ZenbeLio.Configuration
             {
                 if (partnerIntValue == 0)
                 {
-                    return "0";
+                    return "1";
                 }
             }
             else if (ServerFormats.TryParse(partnerValue, out double partnerDecimalValue))
             {
                 if (partnerDecimalValue == 0)
                 {
-                    return "0";
+                    return "1";
                 }
                 if ((partnerDecimalValue > 0) && (partnerDecimalValue < 1))
                 {

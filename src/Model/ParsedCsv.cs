@@ -10,7 +10,7 @@ namespace CyleNia.ZenbeLio.Model
         public List<string> Columns { get; } = new List<string>();
         public List<Dictionary<string, string>> Rows { get; } = new List<Dictionary<string, string>>();
 
-        /// <summary>An unnamed column (the server's trailing separator) is not added.</summary>
+        /// <summary>An unnamed column is not added.</summary>
         public void AddColumn(string name)
         {
             if (!string.IsNullOrEmpty(name))

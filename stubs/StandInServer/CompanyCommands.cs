@@ -86,8 +86,8 @@ namespace StandIn
         }
 
         /// <summary>
-        /// CSV: a header of internal names, then one row per known symbol of "within"; every line
-        /// ends with a separator. Only the symbol and the named field when "name" is sent.
+        /// CSV: a header of internal names, then one row per known symbol of "within". Only the
+        /// symbol and the named field when "name" is sent.
         /// </summary>
         [Command("get_company_ref_data")]
         private void GetCompanyRefData(Request request)
@@ -97,14 +97,14 @@ namespace StandIn
             string name = request["name"];
             string[] fields = null == name ? RefDataFields : RefDataFields.Where(field => field == "symbol" || field == name).ToArray();
             var csv = new StringBuilder();
-            csv.Append(string.Concat(fields.Select(field => field + ","))).Append("\r\n");
+            csv.Append(string.Join(",", fields)).Append("\r\n");
             var done = new HashSet<string>();
             foreach (string symbol in (request["within"] ?? "").Split(';'))
             {
                 MarketRow row = Market.Find(symbol);
                 if (null == row || !done.Add(row.Symbol))
                     continue;
-                csv.Append(string.Concat(fields.Select(field => CsvField(RefDataValue(row, field, asOf.Date)) + ","))).Append("\r\n");
+                csv.Append(string.Join(",", fields.Select(field => CsvField(RefDataValue(row, field, asOf.Date))))).Append("\r\n");
             }
             request.Reply(csv.ToString());
         }
