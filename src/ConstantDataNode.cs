@@ -58,9 +58,12 @@ namespace CyleNia.ZenbeLio
                 constantValue = null;
                 return false;
             }
-            // Returns the exact object passed to GetFactory, which may itself be null; a true
-            // result with a null value is therefore possible.
+            // Returns the object passed to GetFactory, which may itself be null; a true result
+            // with a null value is therefore possible. A constant factory passed to GetFactory is
+            // unwrapped to its own constant.
             constantValue = factoryWithHash.Arguments;
+            if (TryDeconstruct(constantValue, out object innerValue))
+                constantValue = innerValue;
             return true;
         }
 

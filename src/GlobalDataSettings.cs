@@ -396,13 +396,15 @@ namespace CyleNia.ZenbeLio
             }
             else
             {
-                RaceSetups.Add(new RaceSetup()
-                {
-                    Name = name,
-                    ImageURL = imageURL,
-                    Config = config,
-                    CloudLink = cloudLink
-                });
+                // The download tasks search the list while this thread adds to it, so both lock it.
+                lock (RaceSetups)
+                    RaceSetups.Add(new RaceSetup()
+                    {
+                        Name = name,
+                        ImageURL = imageURL,
+                        Config = config,
+                        CloudLink = cloudLink
+                    });
 
                 // The image download starts only when a race setup name is new. A later update
                 // that changes IMAGE_URL for an existing name keeps the old image. The task is not
@@ -420,7 +422,9 @@ namespace CyleNia.ZenbeLio
                     // The setup is looked up again by name on the worker thread. This matters
                     // because the list can change between queueing the download and running it. A
                     // setup that already has an image is left alone.
-                    RaceSetup raceSetup = RaceSetups.Find(x => x.Name == name);
+                    RaceSetup raceSetup;
+                    lock (RaceSetups)
+                        raceSetup = RaceSetups.Find(x => x.Name == name);
                     if ((raceSetup != null) && (raceSetup.Image == null))
                     {
                         using (var webclient = new WebClient())
@@ -432,9 +436,10 @@ namespace CyleNia.ZenbeLio
                                 using (Image image = Image.FromStream(ms))
                                 {
                                     // The image is scaled to fit inside 32x32 and keeps its aspect
-                                    // ratio. The intermediate Bitmap copy lets the source image
-                                    // and stream be disposed once this block ends.
-                                    raceSetup.Image = ResizeImage(new Bitmap(image), new Size(32, 32));
+                                    // ratio. The source image, its stream and the intermediate
+                                    // Bitmap copy are all disposed once this block ends.
+                                    using (var copy = new Bitmap(image))
+                                        raceSetup.Image = ResizeImage(copy, new Size(32, 32));
                                 }
                             }
                         }

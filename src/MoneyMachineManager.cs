@@ -81,9 +81,8 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         public void AddProfile(string broker, string userAccountId, String profileName, String profileDescription, bool? profileDefault, string settings, Action<string> callback)
         {
-            // ASCII encoding turns any non-ASCII character in the settings into '?' before the
-            // base64 step.
-            var base64Settings = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(settings));
+            // The settings are UTF-8 encoded before the base64 step, so no character is lost.
+            var base64Settings = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(settings));
 
             _serverConnection.SendMessage(TalkWithServer.CreateMessage(
                   "command", "money_machine_command",
@@ -110,8 +109,8 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         public void UpdateProfile(string profileId, string broker, string userAccountId, String profileName, String profileDescription, bool? profileDefault, string settings, Action<string> callback)
         {
-            // Same ASCII and base64 encoding as in AddProfile, so both produce matching settings.
-            var base64Settings = Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(settings));
+            // Same UTF-8 and base64 encoding as in AddProfile, so both produce matching settings.
+            var base64Settings = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(settings));
 
             _serverConnection.SendMessage(TalkWithServer.CreateMessage(
                   "command", "money_machine_command",

@@ -13,8 +13,8 @@ namespace CyleNia.ZenbeLio
         #region Fields
 
         /// <summary>
-        /// A single shared timer; calling StartFakeData again replaces the reference without
-        /// stopping the old timer.
+        /// A single shared timer; calling StartFakeData again stops the old timer before replacing
+        /// it.
         /// </summary>
         private static Timer _timer;
         private static IConnectionMaster _connectionMaster; 
@@ -27,6 +27,7 @@ namespace CyleNia.ZenbeLio
         {
             _connectionMaster = connectionMaster;
 
+            StopFakeData();
             _timer = new Timer(20000);
             _timer.Elapsed += _timer_Elapsed;
             _timer.Enabled = true;
@@ -73,7 +74,7 @@ namespace CyleNia.ZenbeLio
             var randomString = new StringBuilder();
             for (var i = 0; i < length; i++)
             {
-                randomString.Append(allowedChars[GetRandomNumber(25)]);
+                randomString.Append(allowedChars[GetRandomNumber(allowedChars.Length, 0)]);
             }
 
             return randomString.ToString();
@@ -97,18 +98,16 @@ namespace CyleNia.ZenbeLio
         {
             var categories = new[] { "tipro-GBI5", "tipro-GBI15", "tipro-GBI30", "tipro-RBI5", "tipro-RBI15", "tipro-RBI30" };
 
-            // Random.Next excludes its upper bound and GetRandomNumber starts at 1, so index 0,
-            // the first category, is never picked.
-            return categories[GetRandomNumber(6)];
+            // Random.Next excludes its upper bound, so starting at 0 any category can be picked.
+            return categories[GetRandomNumber(categories.Length, 0)];
         }
 
         private static string getRandomVolumeString()
         {
             var number = new byte[4];
 
-            var generator = new RNGCryptoServiceProvider();
-
-            generator.GetBytes(number);
+            using (var generator = new RNGCryptoServiceProvider())
+                generator.GetBytes(number);
 
             // Masking the top byte with 0x7f keeps the seed non-negative.
             var random = new Random(((number[0] & 0x7f) << 24) | (number[1] << 16) | (number[2] << 8) | (number[3]));
@@ -117,23 +116,22 @@ namespace CyleNia.ZenbeLio
         }
 
         /// <summary>
-        /// Returns a value from 1 to maxNumber - 1; with maxNumber 1 that range is empty, so Next
-        /// returns 1.
+        /// Returns a value from minNumber (1 unless given) to maxNumber - 1; with maxNumber 1 and
+        /// minNumber 1 that range is empty, so Next returns 1.
         /// </summary>
-        private static int GetRandomNumber(int maxNumber)
+        private static int GetRandomNumber(int maxNumber, int minNumber = 1)
         {
             if (maxNumber < 1) { throw new Exception("The maxNumber value should be greater than 1"); }
             var number = new byte[4];
 
-            var generator = new RNGCryptoServiceProvider();
-
-            generator.GetBytes(number);
+            using (var generator = new RNGCryptoServiceProvider())
+                generator.GetBytes(number);
 
             // A new Random seeded from cryptographic bytes each call avoids repeated values when
             // calls come close together.
             var random = new Random(((number[0] & 0x7f) << 24) | (number[1] << 16) | (number[2] << 8) | (number[3]));
 
-            return random.Next(1, maxNumber);
+            return random.Next(minNumber, maxNumber);
         }
 
         #endregion

@@ -141,11 +141,12 @@ namespace ZenbeLio.Tests
             using (ConnectionMaster master = PaidMaster("mm"))
             {
                 MoneyMachineManager manager = master.MoneyMachineManager;
-                MoneyMachineProfile first = Profile(Call(back => manager.AddProfile("paper", "U1", "Scalp", "fast", true, "{\"risk\":1}", back)));
+                MoneyMachineProfile first = Profile(Call(back => manager.AddProfile("paper", "U1", "Scalp", "fast", true, "{\"risk\":1,\"note\":\"café\"}", back)));
+                Assert.Equal("{\"risk\":1,\"note\":\"café\"}", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String((string)first.Settings)));
                 MoneyMachineProfile second = Profile(Call(back => manager.AddProfile("ib", "U2", "Swing", "slow", null, "{\"risk\":2}", back)));
                 Assert.Equal("Swing", Profile(Call(back => manager.GetProfile(second.Id.ToString(), back))).Name);
-                MoneyMachineProfile updated = Profile(Call(back => manager.UpdateProfile(second.Id.ToString(), "ib", "U2", "Swing 2", "slower", true, "{\"risk\":3}", back)));
-                Assert.Equal(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("{\"risk\":3}")), updated.Settings);
+                MoneyMachineProfile updated = Profile(Call(back => manager.UpdateProfile(second.Id.ToString(), "ib", "U2", "Swing 2", "slower", true, "{\"risk\":3,\"note\":\"été\"}", back)));
+                Assert.Equal("{\"risk\":3,\"note\":\"été\"}", System.Text.Encoding.UTF8.GetString(Convert.FromBase64String((string)updated.Settings)));
 
                 GlobalDataSettings.LoadMoneyMachineProfiles(Call(back => manager.GetAllProfiles(back)));
                 Assert.Equal(new[] { "Scalp", "Swing 2" }, GlobalDataSettings.MoneyMachineProfilesRoot.Profiles.Select(profile => profile.Name));

@@ -328,6 +328,7 @@ namespace ZenbeLio.Tests
             Assert.Equal(1, listChanges);
             listLink.Release();
             pushListLink.Release();
+            Assert.Equal(5, ConstantDataNode.TryDeconstruct<int>(ConstantDataNode.GetFactory(ConstantDataNode.GetFactory(5))));
 
             DataNode.Factory unfilled = TopListStringDataNode.GetFactory("[Price]");
             Assert.False(unfilled.ReplacementsComplete());
