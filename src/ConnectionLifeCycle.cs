@@ -16,7 +16,7 @@ namespace CyleNia.ZenbeLio
     internal class ConnectionLifeCycle : ConnectionBase, TalkWithServer.IListener, IDisposable
     {
         /// <summary>
-        /// General information on the state of the test.
+        /// General information on the state of the connection.
         /// </summary>
         public volatile ConnectionStatus Status = ConnectionStatus.None;
 
@@ -79,7 +79,7 @@ namespace CyleNia.ZenbeLio
         /// <summary>
         /// The status in which the lifecycle keeps a live connection to the server.
         /// </summary>
-        public const ConnectionStatus TEST_STATUS = ConnectionStatus.Full;
+        public const ConnectionStatus LIVE_STATUS = ConnectionStatus.Full;
 
 
         /// <summary>
@@ -141,9 +141,9 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         public void SetStatus(string statusMessage, bool error = false)
         {
-            var asStruct = new ConnectionStatusCallbackArgs();
-            asStruct.message = statusMessage;
-            asStruct.isServerDisconnect = error;
+            var args = new ConnectionStatusCallbackArgs();
+            args.message = statusMessage;
+            args.isServerDisconnect = error;
             var listener = ConnectionStatusUpdate;
             if (null != listener)
             {
@@ -152,7 +152,7 @@ namespace CyleNia.ZenbeLio
                 // subscriber.
                 try
                 {
-                    listener(this, asStruct);
+                    listener(this, args);
                 }
                 catch
                 {

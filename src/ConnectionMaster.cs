@@ -63,7 +63,7 @@ namespace CyleNia.ZenbeLio
             LoginManager = new LoginManager(_connectionLifeCycle);
             PingManager = new PingManager(_connectionLifeCycle);
             SendManager = new SendManager(_connectionLifeCycle, LoginManager);
-            HeartBeat = new CommandHeartBeat(SendManager, 60);
+            HeartBeat = new CommandHeartBeat(SendManager, CommandHeartBeat.DefaultIntervalSeconds);
             ListManager = new ListManager(_connectionLifeCycle, SendManager);
             StreamingAlertsManager = new StreamingAlertsManager(_connectionLifeCycle, SendManager);
             HistoryManager = new HistoryManager(_connectionLifeCycle);

@@ -124,10 +124,10 @@ namespace CyleNia.ZenbeLio
                 // The handler is copied to a local before the null check so the check and the call
                 // use the same delegate. Each subscriber's exceptions are swallowed so a faulty
                 // subscriber cannot break response handling or the later subscribers.
-                var tmp = Received;
-                if (null != tmp)
+                var receivedHandlers = Received;
+                if (null != receivedHandlers)
                 {
-                    foreach (GeneralInfoReceived handler in tmp.GetInvocationList())
+                    foreach (GeneralInfoReceived handler in receivedHandlers.GetInvocationList())
                     {
                         try
                         {

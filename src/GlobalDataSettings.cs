@@ -361,9 +361,9 @@ namespace CyleNia.ZenbeLio
             ManagementObjectSearcher s = new ManagementObjectSearcher("SELECT Capacity FROM Win32_PhysicalMemory");
             UInt64 memory = 0;
 
-            foreach (ManagementObject wniPART in s.Get())
+            foreach (ManagementObject memoryModule in s.Get())
             {
-                memory += Convert.ToUInt64(wniPART.Properties["Capacity"].Value);
+                memory += Convert.ToUInt64(memoryModule.Properties["Capacity"].Value);
             }
             
             // Sums the capacity of every installed memory module and converts bytes to GiB,
@@ -650,7 +650,7 @@ namespace CyleNia.ZenbeLio
             int destHeight = (int)(sourceHeight * nPercent);
 
             Bitmap b = new Bitmap(destWidth, destHeight);
-            using (Graphics g = Graphics.FromImage((Image)b))
+            using (Graphics g = Graphics.FromImage(b))
             {
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 g.SmoothingMode = SmoothingMode.HighQuality;
@@ -659,7 +659,7 @@ namespace CyleNia.ZenbeLio
                 g.DrawImage(imgToResize, 0, 0, destWidth, destHeight);
             }
 
-            return (Image)b;
+            return b;
         }
     }
 

@@ -95,9 +95,9 @@ namespace CyleNia.ZenbeLio
                 }
                 // Only images not yet sent are queued again. SentToServer and Ready holders are
                 // returned as they are.
-                if (ImageCacheManager.Status.New == imageHolder.Status || ImageCacheManager.Status.LocalQueue == imageHolder.Status)
+                if (Status.New == imageHolder.Status || Status.LocalQueue == imageHolder.Status)
                 { 
-                    imageHolder.Status = ImageCacheManager.Status.LocalQueue;
+                    imageHolder.Status = Status.LocalQueue;
                     if (lowPriority)
                     {
                         // A low-priority request never demotes an image already in the normal

@@ -75,12 +75,12 @@ namespace CyleNia.ZenbeLio
             // type waits until the status changes.
             if (TIUserSession.ConnectionType.ToLower() != "httpconnection" && connection.GetStatus() == TalkWithServer.Status.CONNECTING)
                 return;
-            LinkedList<Request> tmp = null;
+            LinkedList<Request> toSend = null;
             lock (_mutex)
             {
                 if (_allRequests.Count > 0)
                 {
-                    tmp = _allRequests;
+                    toSend = _allRequests;
                     _allRequests = new LinkedList<Request>();
                     // Cancel tokens are dropped with the list, so CancelMessage after a flush only
                     // calls Cancel on the token and does not touch the connection's copy of the
@@ -88,9 +88,9 @@ namespace CyleNia.ZenbeLio
                     _requestsWithCancel.Clear();
                 }
             }
-            if (tmp == null)
+            if (toSend == null)
                 return;
-            foreach (Request request in tmp)
+            foreach (Request request in toSend)
             {
                 connection.SendMessage(request.Message, request.Response, request.Streaming, request.ClientId, request.CancelToken);
             }
@@ -129,12 +129,12 @@ namespace CyleNia.ZenbeLio
             lock (_mutex)
             {
                 first = _allRequests.Count == 0;
-                LinkedListNode<Request> tmp = new LinkedListNode<Request>(new Request(message, response, streaming, clientId, cancelToken));
-                _allRequests.AddLast(tmp);
+                LinkedListNode<Request> node = new LinkedListNode<Request>(new Request(message, response, streaming, clientId, cancelToken));
+                _allRequests.AddLast(node);
                 if (cancelToken != null)
                 {
                     // Dictionary.Add throws if the same token is queued twice before a flush.
-                    _requestsWithCancel.Add(cancelToken, tmp);
+                    _requestsWithCancel.Add(cancelToken, node);
                 }
             }
             if (first)

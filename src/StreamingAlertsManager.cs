@@ -38,13 +38,13 @@ namespace CyleNia.ZenbeLio
         }
 
         /// <summary>
-        /// On each timer tick in TEST_STATUS, if 15 seconds pass with no listen response while
+        /// On each timer tick in LIVE_STATUS, if 15 seconds pass with no listen response while
         /// windows exist, the connection is soft reset; the stopwatch restarts either way so the
         /// check repeats every 15 seconds.
         /// </summary>
         private void OnTimer(ConnectionLifeCycle sender)
         {
-            if (sender.Status != ConnectionLifeCycle.TEST_STATUS)
+            if (sender.Status != ConnectionLifeCycle.LIVE_STATUS)
                 return;
             if (_timeoutStopwatch.Elapsed.TotalSeconds > 15)
             {

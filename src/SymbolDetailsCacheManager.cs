@@ -116,7 +116,7 @@ namespace CyleNia.ZenbeLio
             {
                 // Fields are filled only when exactly one row comes back; otherwise they keep
                 // their earlier values, but waiting listeners are still released.
-                if (rows.Count > 0 && rows.Count <= 1)
+                if (rows.Count == 1)
                 {
                     RowData rowData = rows[0];
                     CompanyName = CommonAlertFields.GetCompanyName(rowData, null);

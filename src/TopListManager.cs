@@ -31,7 +31,7 @@ namespace CyleNia.ZenbeLio
 
         /// <summary>
         /// A new connection means the old channel is gone, so it is marked closed and every
-        /// registered window is resent. Outside TEST_STATUS the connection is not stored, so
+        /// registered window is resent. Outside LIVE_STATUS the connection is not stored, so
         /// nothing is sent.
         /// </summary>
         void connectionLifeCycle_OnConnection(ConnectionLifeCycle sender, TalkWithServer serverConnection)
@@ -39,7 +39,7 @@ namespace CyleNia.ZenbeLio
             lock (_mutex)
             {
                 _channelIsOpen = false;
-                if (ConnectionLifeCycle.TEST_STATUS != _connectionLifeCycle.Status)
+                if (ConnectionLifeCycle.LIVE_STATUS != _connectionLifeCycle.Status)
                 {
                     _serverConnection = null;
                     return;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Xml;
-using System.Diagnostics;
 using System.Drawing;
 // Requires a reference to System.Web
 using System.Web;
@@ -24,7 +23,7 @@ namespace CyleNia.ZenbeLio {
             void Encode(XmlElement body);
         }
         /// <summary>
-        /// Set at the end of the static constructor; no code shown here reads it.
+        /// Set at the end of the static constructor; nothing reads it.
         /// </summary>
         private static bool _frozen = false;
 
@@ -183,9 +182,6 @@ namespace CyleNia.ZenbeLio {
         static XmlSerializer()
         {
             // Determine which classes need their methods to be initalized. 
-            Stopwatch sw = new Stopwatch();
-
-            sw.Start();
 
             // Only assemblies that define or reference the attribute are scanned, and those in the
             // global assembly cache are skipped.
@@ -223,7 +219,6 @@ namespace CyleNia.ZenbeLio {
                 }
             }
 
-            sw.Stop();
             _frozen = true;
         }
 
@@ -232,11 +227,11 @@ namespace CyleNia.ZenbeLio {
             // A missing TYPE becomes "not specified", which has no decoder, so it fails with an
             // unknown-type error.
             string type = XML.XmlHelper.Property(top, TYPE, "not specified");
-            Func<XmlElement, object> typeCastingFunctionPointer;
-            _allDecoders.TryGetValue(type, out typeCastingFunctionPointer);
-            if (null == typeCastingFunctionPointer)
+            Func<XmlElement, object> decoder;
+            _allDecoders.TryGetValue(type, out decoder);
+            if (null == decoder)
                     throw new ArgumentException("Unknown object type:  " + type);
-            return typeCastingFunctionPointer(top);
+            return decoder(top);
         } // decode
 
         public static void RegisterDecoder(string name, Func<XmlElement, object> decoder)

@@ -154,7 +154,7 @@ namespace CyleNia.ZenbeLio
         {
             // async void: exceptions from the awaited work cannot reach the caller, and the event
             // is raised on whatever context resumes the await.
-            var getContent = await Task.Run(() => GetNewsContent(coName, exchange, symbol));
+            var newsItems = await Task.Run(() => GetNewsContent(coName, exchange, symbol));
             var NewsHandler = NewsReceivedEvent;
             if (NewsHandler != null)
             {
@@ -162,7 +162,7 @@ namespace CyleNia.ZenbeLio
                 {
                     NewsManager.NewsItemsResponseModel response = new NewsManager.NewsItemsResponseModel()
                     {
-                        Items = getContent
+                        Items = newsItems
                     };
 
                     // Subscriber exceptions are swallowed so one failing handler does not surface
@@ -453,8 +453,7 @@ namespace CyleNia.ZenbeLio
             // Filter is added even when null, since FilterString's setter can store a null lookup
             // result.
             temp.Columns.Add(Filter);
-            string ret = temp.MakeConfigString();
-            return ret;
+            return temp.MakeConfigString();
         }
     }
 
@@ -473,9 +472,9 @@ namespace CyleNia.ZenbeLio
             return _filterString;
         }
 
-        public HistogramRequestFixed(string configStringString, string filterString, SendManager sendManager) : base(sendManager)
+        public HistogramRequestFixed(string configString, string filterString, SendManager sendManager) : base(sendManager)
         {
-            _configString = configStringString;
+            _configString = configString;
             _filterString = filterString;
         }
     }

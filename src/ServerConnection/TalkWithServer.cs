@@ -104,8 +104,6 @@ namespace CyleNia.ServerConnection
             }
         }
 
-        private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
         /// <summary>
         /// Key/value pairs to a message. A null value drops its pair. Strings are UTF-8, bools
         /// "1"/"0", numbers invariant, dates time_t.
