@@ -216,7 +216,7 @@ namespace CyleNia.ZenbeLio
             this.WireName = XmlHelper.SafeName(columnXml, "");
             this.InternalCode = XmlHelper.Property(columnXml, "CODE", "");
             // Only the exact string "1" counts as true. Values like "true" or "yes" give false.
-            this.TextHeader = XmlHelper.Property(columnXml, "TEXT_HEADER", "") == "1" ? true : false;
+            this.TextHeader = XmlHelper.Property(columnXml, "TEXT_HEADER", "") == "1";
             this.Format = XmlHelper.Property(columnXml, "FORMAT", "");
             this.Graphics = XmlHelper.Property(columnXml, "GRAPHICS", "");
             this.DefaultVisible = XmlHelper.Property(columnXml, "DEFAULT_VISIBLE", true);

@@ -594,7 +594,7 @@ namespace CyleNia.ZenbeLio {
             public void Encode(XmlElement body) {
                 // The name chosen in the constructor is the TYPE, so decoding needs a decoder
                 // registered under that same name.
-                XML.XmlHelper.SetProperty(body, "TYPE", _name);
+                XML.XmlHelper.SetProperty(body, XmlSerializer.TYPE, _name);
                 XmlElement args = XML.XmlHelper.NewNode(body, ARGS);
                 XmlSerializer.Encode(_arguments, args);
             }

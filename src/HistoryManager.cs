@@ -181,14 +181,14 @@ namespace CyleNia.ZenbeLio
                         Config = possibleConfig;
                     }
                     WindowName = XmlHelper.Property(status, "WINDOW_NAME", "");
-                    var temp = new List<ColumnInfo>();
-                    foreach (XmlNode c in XmlHelper.Enum(XmlHelper.Node(status, "COLUMNS")))
+                    var columns = new List<ColumnInfo>();
+                    foreach (XmlNode column in XmlHelper.Enum(XmlHelper.Node(status, "COLUMNS")))
                     {
-                        temp.Add(new ColumnInfo(c, "ALERT_WINDOW"));
+                        columns.Add(new ColumnInfo(column, "ALERT_WINDOW"));
                     }
                     // The column list is replaced in one assignment with a read-only copy, so
                     // readers never see a half-built list.
-                    Columns = temp.AsReadOnly();
+                    Columns = columns.AsReadOnly();
                 }
             }
 
@@ -272,9 +272,9 @@ namespace CyleNia.ZenbeLio
             {
                 // Each attribute becomes one column value, keyed by its local name.
                 var alert = new RowData();
-                foreach (XmlAttribute j in asXml.Attributes)
+                foreach (XmlAttribute attribute in asXml.Attributes)
                 {
-                    alert.Data[j.LocalName] = j.Value;
+                    alert.Data[attribute.LocalName] = attribute.Value;
                 }
                 return alert;
             }
@@ -282,9 +282,9 @@ namespace CyleNia.ZenbeLio
             static private List<RowData> DecodeAlerts(XmlNode asXml)
             {
                 var answer = new List<RowData>();
-                foreach (XmlNode a in XmlHelper.Enum(asXml))
+                foreach (XmlNode rowXml in XmlHelper.Enum(asXml))
                 {
-                    answer.Add(DecodeAlert(a));
+                    answer.Add(DecodeAlert(rowXml));
                 }
                 return answer;
             }
@@ -374,12 +374,12 @@ namespace CyleNia.ZenbeLio
             XmlElement root = XmlHelper.Node(document, 0);
             // One reply can hold messages for several windows. The lookup is done under the lock,
             // and dispatch happens outside it so window callbacks run unlocked.
-            foreach (XmlNode c in XmlHelper.Enum(root))
+            foreach (XmlNode message in XmlHelper.Enum(root))
             {
                 HistoryImpl window = null;
                 lock (_mutex)
                 {
-                    var name = XmlHelper.Property(c, "WINDOW", "");
+                    var name = XmlHelper.Property(message, "WINDOW", "");
                     if (_windows.ContainsKey(name))
                     {
                         window = _windows[name];
@@ -392,7 +392,7 @@ namespace CyleNia.ZenbeLio
                 }
                 else
                 {
-                    window.ProcessServerMessage(c);
+                    window.ProcessServerMessage(message);
                 }
             }
         }

@@ -31,9 +31,9 @@ namespace CyleNia.ZenbeLio
         {
             if (formula.Length > 2 && formula[0] == '[' && formula[formula.Length - 1] == ']')
             {
-                string tmp = formula.Substring(1, formula.Length - 2);
+                string name = formula.Substring(1, formula.Length - 2);
                 bool noGood = false;
-                foreach (char c in tmp)
+                foreach (char c in name)
                 {
                     if (!(char.IsLetterOrDigit(c) || ('_' == c)))
                     {
@@ -43,7 +43,7 @@ namespace CyleNia.ZenbeLio
                 }
                 if (!noGood)
                 {
-                    return CommonAlertFields.GetFilterWireName(tmp);
+                    return CommonAlertFields.GetFilterWireName(name);
                 }
             }
 

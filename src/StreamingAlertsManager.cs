@@ -245,8 +245,7 @@ namespace CyleNia.ZenbeLio
                 {
                     try
                     {
-                        List<RowData> value = DecodeAlerts(asXml);
-                        listenerCopy(value, this);
+                        listenerCopy(DecodeAlerts(asXml), this);
                     }
                     catch { }
                 }

@@ -86,10 +86,10 @@ namespace CyleNia.ZenbeLio
         /// </summary>
         private static string getRandomPriceString()
         {
-            double getFirstBit = GetRandomNumber(99);
-            double getSecondBit = GetRandomNumber(99);
+            double wholePart = GetRandomNumber(99);
+            double hundredths = GetRandomNumber(99);
 
-            return (getFirstBit + getSecondBit / 100).ToString();
+            return (wholePart + hundredths / 100).ToString();
         }
 
         private static readonly DateTime REFERENCE = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);

@@ -159,18 +159,17 @@ namespace CyleNia.ZenbeLio
                     if (_manager._windows.ContainsKey(_id))
                     {
                         _manager._windows.Remove(_id);
-                        var copy = _manager._serverConnection;
-                        if (copy != null)
+                        var serverConnection = _manager._serverConnection;
+                        if (serverConnection != null)
                         {
-                            copy.SendMessage(TalkWithServer.CreateMessage(new object[] { "command", "top_list_stop", "window_id", _id }));
+                            serverConnection.SendMessage(TalkWithServer.CreateMessage(new object[] { "command", "top_list_stop", "window_id", _id }));
                         }
                     }
                 }
             }
             public void ProcessServerMessage(XmlNode message)
             {
-                var messageType = XmlHelper.Property(message, "TYPE", "");
-                switch (messageType)
+                switch (XmlHelper.Property(message, "TYPE", ""))
                 {
                     case "data":
                         ProcessData(message);

@@ -22,12 +22,12 @@ namespace CyleNia.ZenbeLio
         private TopListStringDataNode(object arguments)
         {
             var args = (StaticList)arguments;
-            var symbolStoreAs = (string)args[0];
+            var formula = (string)args[0];
             var symbol = (string)args[1];
             var manager = StockDataManager.Find();
             // The row data holds the value under this derived key, not under the formula text.
-            _key = StockDataManager.MakeRowDataKey(symbolStoreAs);
-            _dataRequest = manager.Subscribe(NewData, null, symbol, new string[] { symbolStoreAs });
+            _key = StockDataManager.MakeRowDataKey(formula);
+            _dataRequest = manager.Subscribe(NewData, null, symbol, new string[] { formula });
         }
 
         protected override void CleanUp()

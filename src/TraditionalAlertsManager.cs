@@ -53,11 +53,11 @@ namespace CyleNia.ZenbeLio
                 // Called before the callback is stored; the new category is then sent on its own
                 // below, so it isn't sent twice by the loop in CheckListenStatus.
                 CheckListenStatus(true);
-                OnResponse number;
+                OnResponse callbacks;
                 // A category already subscribed only gains another delegate; the server is told
                 // only about the first one.
-                if (_subscriptions.TryGetValue(category, out number))
-                    _subscriptions[category] = number + callback;
+                if (_subscriptions.TryGetValue(category, out callbacks))
+                    _subscriptions[category] = callbacks + callback;
                 else
                 {
                     _subscriptions[category] = callback;
@@ -74,13 +74,13 @@ namespace CyleNia.ZenbeLio
         {
             lock (_mutex)
             {
-                OnResponse number;
-                if (_subscriptions.TryGetValue(category, out number))
+                OnResponse callbacks;
+                if (_subscriptions.TryGetValue(category, out callbacks))
                 {
                     // Removing the last delegate leaves null; only then is the category dropped
                     // and the server told.
-                    number -= callback;
-                    if (null == number)
+                    callbacks -= callback;
+                    if (null == callbacks)
                     {
                         _subscriptions.Remove(category);
                         if (null != _connection)
@@ -92,22 +92,22 @@ namespace CyleNia.ZenbeLio
                     }
                     else
                     {
-                        _subscriptions[category] = number;
+                        _subscriptions[category] = callbacks;
                     }
                 }
             }
         }
-        private void Response(byte[] body, object serverConnection)
+        private void Response(byte[] body, object connection)
         {
             // Checked without the lock first to drop replies from old streams cheaply, then
             // checked again under the lock.
-            if (_connection != serverConnection)
+            if (_connection != connection)
                 return;
             if (null == body)
             {
                 lock (_mutex)
                 {
-                    if (_connection != serverConnection)
+                    if (_connection != connection)
                         return;
                     _connection = null;
                     // Reconnects right away only while subscriptions remain.
