@@ -92,21 +92,21 @@ namespace CyleNia.ZenbeLio
         private ParsedCsv MakeCsvRequest(DictionaryWithHeader dictionary, IList<string> symbols, string internalColumnName, PRIORITY priority, DateTime? date = null)
         {
             TalkWithServer.Message request = null;
-            var cookies = new List<object>();
-            cookies.Add(COMMAND);
-            cookies.Add(GET_COMPANY_REF_DATA);
-            cookies.Add(ASOF);
+            var messageParts = new List<object>();
+            messageParts.Add(COMMAND);
+            messageParts.Add(GET_COMPANY_REF_DATA);
+            messageParts.Add(ASOF);
             // Dates are sent in the round-trip "O" format. Without a date, the request uses the
             // local current time.
-            cookies.Add(date?.ToString("O") ?? DateTime.Now.ToString("O"));
+            messageParts.Add(date?.ToString("O") ?? DateTime.Now.ToString("O"));
 
             if (internalColumnName != null)
             {
-                cookies.Add(COMMAND_NAME);
-                cookies.Add(internalColumnName);
+                messageParts.Add(COMMAND_NAME);
+                messageParts.Add(internalColumnName);
             }
 
-            request = TalkWithServer.CreateMessage(cookies.ToArray());
+            request = TalkWithServer.CreateMessage(messageParts.ToArray());
 
             int count = 0;
             foreach (string symbol in symbols)

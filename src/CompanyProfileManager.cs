@@ -77,7 +77,7 @@ namespace CyleNia.ZenbeLio
                 string summary = XML.XmlHelper.Text(profileNode, "");
                 string country = XML.XmlHelper.Property(profileNode, "COUNTRY", "");
                 string website = XML.XmlHelper.Property(profileNode, "WEBSITE", "");
-                CompanyProfileInfo returnMe = new CompanyProfileInfo(symbol, summary, country, website);
+                CompanyProfileInfo profile = new CompanyProfileInfo(symbol, summary, country, website);
 
                 // Copying the event first keeps a concurrent unsubscribe from nulling it between
                 // the check and the call.
@@ -87,7 +87,7 @@ namespace CyleNia.ZenbeLio
                     // Exceptions from listeners are swallowed so that they cannot propagate back
                     // into the response callback. Once one listener throws, the listeners after it
                     // in the invocation list do not run.
-                    try { temp(returnMe); }
+                    try { temp(profile); }
                     catch { }
                 }
             }

@@ -36,26 +36,26 @@ namespace CyleNia.ZenbeLio
                 XmlNode root = XmlHelper.Node(XmlHelper.Node(document, 0), "ROWS");
                 List<InsiderTrade> answer = new List<InsiderTrade>();
                 // If the server returns no rows, listeners receive an empty list.
-                foreach (XmlNode c in XmlHelper.Enum(root))
+                foreach (XmlNode row in XmlHelper.Enum(root))
                 {
                     var insiderTrade = new InsiderTrade();
                     // If the date cannot be parsed, the out value stays DateTime.MinValue, and
                     // that value is stored.
-                    var date = DateTime.TryParse(XmlHelper.Property(c, "DATE", string.Empty), out var dateTime);
-                    insiderTrade.Symbol = XmlHelper.Property(c, "SYMBOL", string.Empty);
+                    DateTime.TryParse(XmlHelper.Property(row, "DATE", string.Empty), out var dateTime);
+                    insiderTrade.Symbol = XmlHelper.Property(row, "SYMBOL", string.Empty);
                     insiderTrade.Date = dateTime;
-                    insiderTrade.FilerName = XmlHelper.Property(c, "FILER_NAME", string.Empty);
-                    insiderTrade.Relationship = XmlHelper.Property(c, "RELATIONSHIP", string.Empty);
+                    insiderTrade.FilerName = XmlHelper.Property(row, "FILER_NAME", string.Empty);
+                    insiderTrade.Relationship = XmlHelper.Property(row, "RELATIONSHIP", string.Empty);
                     // A missing or non-integer attribute gives null, which each mapper turns into
                     // Unknown.
-                    insiderTrade.RelationshipType = GetRelationshipType(XmlHelper.PropertyInt32(c, "RELATIONSHIP_TYPE"));
-                    insiderTrade.TransactionType = GetTransactionType(XmlHelper.PropertyInt32(c, "TRANSACTION_TYPE"));
-                    insiderTrade.OwnershipType = GetOwnershipType(XmlHelper.PropertyInt32(c, "OWNERSHIP_TYPE"));
-                    insiderTrade.FormType = GetFormType(XmlHelper.PropertyInt32(c, "FORM_TYPE"));
-                    insiderTrade.PriceFrom = XmlHelper.PropertyDouble(c, "PRICE_FROM");
-                    insiderTrade.PriceTo = XmlHelper.PropertyDouble(c, "PRICE_TO");
-                    insiderTrade.Shares = XmlHelper.PropertyInt32(c, "SHARES");
-                    insiderTrade.TotalSharesOwned = XmlHelper.PropertyInt32(c, "TOTAL_SHARES_OWNED");
+                    insiderTrade.RelationshipType = GetRelationshipType(XmlHelper.PropertyInt32(row, "RELATIONSHIP_TYPE"));
+                    insiderTrade.TransactionType = GetTransactionType(XmlHelper.PropertyInt32(row, "TRANSACTION_TYPE"));
+                    insiderTrade.OwnershipType = GetOwnershipType(XmlHelper.PropertyInt32(row, "OWNERSHIP_TYPE"));
+                    insiderTrade.FormType = GetFormType(XmlHelper.PropertyInt32(row, "FORM_TYPE"));
+                    insiderTrade.PriceFrom = XmlHelper.PropertyDouble(row, "PRICE_FROM");
+                    insiderTrade.PriceTo = XmlHelper.PropertyDouble(row, "PRICE_TO");
+                    insiderTrade.Shares = XmlHelper.PropertyInt32(row, "SHARES");
+                    insiderTrade.TotalSharesOwned = XmlHelper.PropertyInt32(row, "TOTAL_SHARES_OWNED");
                     answer.Add(insiderTrade);
                 }
 

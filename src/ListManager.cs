@@ -34,7 +34,7 @@ namespace CyleNia.ZenbeLio
 
             string Name { get; set; }
 
-            void RequestFromServer(OnListReturned onOnListReturned);
+            void RequestFromServer(OnListReturned onListReturned);
         };
 
         public delegate void OnListReturned(List list, HashSet<string> Symbols);
@@ -222,7 +222,7 @@ namespace CyleNia.ZenbeLio
             readonly int _id;
             string _name;
 
-            OnListReturned _onOnListReturned;  // for this particular list...
+            OnListReturned _onListReturned;  // for this particular list...
 
             readonly ListManager _listManager;
 
@@ -379,8 +379,7 @@ namespace CyleNia.ZenbeLio
                         if (_heldRequests.ToAdd.Count > 0)
                         {
                             cmd.Add("add");
-                            var toAdd = Join(_heldRequests.ToAdd);
-                            cmd.Add(toAdd);
+                            cmd.Add(Join(_heldRequests.ToAdd));
                         }
                         if (_heldRequests.ToDelete.Count > 0)
                         {
@@ -451,10 +450,10 @@ namespace CyleNia.ZenbeLio
                     }
                     else
                     {
-                        if (_onOnListReturned != null && _sentRequests.ListRequested)
+                        if (_onListReturned != null && _sentRequests.ListRequested)
                         {
-                            onReturned = _onOnListReturned;
-                            _onOnListReturned = null;
+                            onReturned = _onListReturned;
+                            _onListReturned = null;
                             symbols = new HashSet<string>();
                             XmlNode symbolsList = XmlHelper.Node(XmlHelper.Node(xmlDocument, 0), "SYMBOLS");
                             if (null != symbolsList)
@@ -568,20 +567,20 @@ namespace CyleNia.ZenbeLio
                 set { _name = value; }
             }
 
-            public void RequestFromServer(OnListReturned onOnListReturned)
+            public void RequestFromServer(OnListReturned onListReturned)
             {
                 lock (_mutex)
                 {
                     // If a request is already waiting for the list, the extra callback is chained
                     // onto it instead of queuing a second request_list. One response then serves
                     // every caller.
-                    if (_onOnListReturned != null)
+                    if (_onListReturned != null)
                     {
-                        _onOnListReturned = _onOnListReturned + onOnListReturned;
+                        _onListReturned = _onListReturned + onListReturned;
                     }
                     else
                     {
-                        _onOnListReturned = onOnListReturned;
+                        _onListReturned = onListReturned;
                         if (_heldRequests == null)
                             _heldRequests = new ListDelta();
                         _heldRequests.RequestFromServer();
@@ -644,9 +643,9 @@ namespace CyleNia.ZenbeLio
 
             if (needsAttention != null)
             {
-                foreach (var ud in needsAttention)
+                foreach (var listInternals in needsAttention)
                 {
-                    ud.SendRequestNow();
+                    listInternals.SendRequestNow();
                 }
             }
         }

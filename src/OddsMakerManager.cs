@@ -89,35 +89,35 @@ namespace CyleNia.ZenbeLio
         {
             try
             {
-                XmlNode credentials = XmlHelper.NewNode(description, "ODDSMAKER_REQUEST");
-                XmlHelper.SetProperty(credentials, "SUCCESS_DIRECTION_UP", SuccessDirectionUp);
-                XmlHelper.SetProperty(credentials, "SUCCESS_TYPE_PERCENT", SuccessTypePercent);
-                XmlHelper.SetProperty(credentials, "SUCCESS_MIN_MOVE", SuccessMinMove);
-                XmlHelper.SetProperty(credentials, "ENTRY_TIME_START", EntryTimeStart);
-                XmlHelper.SetProperty(credentials, "ENTRY_TIME_END", EntryTimeEnd);
-                XmlHelper.SetProperty(credentials, "TIMEOUT_TYPE", TimeoutType);
-                XmlHelper.SetProperty(credentials, "BEFORE_CLOSE_MINUTES", BeforeCloseMinutes);
-                XmlHelper.SetProperty(credentials, "TIMEOUT_MINUTES", TimeoutMinutes);
-                XmlHelper.SetProperty(credentials, "AT_OPEN_DAYS", AtOpenDays);
-                XmlHelper.SetProperty(credentials, "AT_CLOSE_DAYS", AtCloseDays);
-                XmlHelper.SetProperty(credentials, "DAYS_OF_TEST", DaysOfTest);
-                XmlHelper.SetProperty(credentials, "SKIP_DAYS", SkipDays);
+                XmlNode requestNode = XmlHelper.NewNode(description, "ODDSMAKER_REQUEST");
+                XmlHelper.SetProperty(requestNode, "SUCCESS_DIRECTION_UP", SuccessDirectionUp);
+                XmlHelper.SetProperty(requestNode, "SUCCESS_TYPE_PERCENT", SuccessTypePercent);
+                XmlHelper.SetProperty(requestNode, "SUCCESS_MIN_MOVE", SuccessMinMove);
+                XmlHelper.SetProperty(requestNode, "ENTRY_TIME_START", EntryTimeStart);
+                XmlHelper.SetProperty(requestNode, "ENTRY_TIME_END", EntryTimeEnd);
+                XmlHelper.SetProperty(requestNode, "TIMEOUT_TYPE", TimeoutType);
+                XmlHelper.SetProperty(requestNode, "BEFORE_CLOSE_MINUTES", BeforeCloseMinutes);
+                XmlHelper.SetProperty(requestNode, "TIMEOUT_MINUTES", TimeoutMinutes);
+                XmlHelper.SetProperty(requestNode, "AT_OPEN_DAYS", AtOpenDays);
+                XmlHelper.SetProperty(requestNode, "AT_CLOSE_DAYS", AtCloseDays);
+                XmlHelper.SetProperty(requestNode, "DAYS_OF_TEST", DaysOfTest);
+                XmlHelper.SetProperty(requestNode, "SKIP_DAYS", SkipDays);
                 if (ProfitTarget.HasValue)
-                    XmlHelper.SetProperty(credentials, "PROFIT_TARGET", ProfitTarget);
-                XmlHelper.SetProperty(credentials, "TARGET_FILTER", TargetFilter);
-                XmlHelper.SetProperty(credentials, "USE_TARGET_FILTER", UseTargetFilter);
+                    XmlHelper.SetProperty(requestNode, "PROFIT_TARGET", ProfitTarget);
+                XmlHelper.SetProperty(requestNode, "TARGET_FILTER", TargetFilter);
+                XmlHelper.SetProperty(requestNode, "USE_TARGET_FILTER", UseTargetFilter);
                 if (StopLoss.HasValue)
-                    XmlHelper.SetProperty(credentials, "STOP_LOSS", StopLoss);
-                XmlHelper.SetProperty(credentials, "STOP_FILTER", StopFilter);
-                XmlHelper.SetProperty(credentials, "USE_STOP_FILTER", UseStopFilter);
-                XmlHelper.SetProperty(credentials, "STOP_LOSS_WIGGLE", StopLossWiggle);
-                XmlHelper.SetProperty(credentials, "ENTRY_CONDITION", EntryCondition);
-                XmlHelper.SetProperty(credentials, "EXIT_CONDITION_TYPE", ExitConditionType);
-                XmlHelper.SetProperty(credentials, "EXIT_CONDITION_TRAILING_STOP", ExitConditionTrailingStop);
-                XmlHelper.SetProperty(credentials, "EXIT_CONDITION_ALERT", ExitConditionAlert);
-                XmlHelper.SetProperty(credentials, "LOCATION", Location);
-                XmlHelper.SetProperty(credentials, "REQUEST_CSV_FILE", RequestCsvFile);
-                XmlHelper.SetProperty(credentials, "COLUMN_CONFIG", ColumnConfig);
+                    XmlHelper.SetProperty(requestNode, "STOP_LOSS", StopLoss);
+                XmlHelper.SetProperty(requestNode, "STOP_FILTER", StopFilter);
+                XmlHelper.SetProperty(requestNode, "USE_STOP_FILTER", UseStopFilter);
+                XmlHelper.SetProperty(requestNode, "STOP_LOSS_WIGGLE", StopLossWiggle);
+                XmlHelper.SetProperty(requestNode, "ENTRY_CONDITION", EntryCondition);
+                XmlHelper.SetProperty(requestNode, "EXIT_CONDITION_TYPE", ExitConditionType);
+                XmlHelper.SetProperty(requestNode, "EXIT_CONDITION_TRAILING_STOP", ExitConditionTrailingStop);
+                XmlHelper.SetProperty(requestNode, "EXIT_CONDITION_ALERT", ExitConditionAlert);
+                XmlHelper.SetProperty(requestNode, "LOCATION", Location);
+                XmlHelper.SetProperty(requestNode, "REQUEST_CSV_FILE", RequestCsvFile);
+                XmlHelper.SetProperty(requestNode, "COLUMN_CONFIG", ColumnConfig);
             }
             catch (Exception ex)
             {
@@ -131,34 +131,34 @@ namespace CyleNia.ZenbeLio
         /// <param name="source">Load this data.</param>
         public void Load(XmlNode source)
         {
-            XmlNode credentials = XmlHelper.Node(source, "ODDSMAKER_REQUEST");
+            XmlNode requestNode = XmlHelper.Node(source, "ODDSMAKER_REQUEST");
 
-            SuccessDirectionUp = XmlHelper.Property(credentials, "SUCCESS_DIRECTION_UP", true);
-            SuccessTypePercent = XmlHelper.Property(credentials, "SUCCESS_TYPE_PERCENT", false);
-            SuccessMinMove = XmlHelper.Property(credentials, "SUCCESS_MIN_MOVE", .01);
-            EntryTimeStart = XmlHelper.Property(credentials, "ENTRY_TIME_START", 0);
-            EntryTimeEnd = XmlHelper.Property(credentials, "ENTRY_TIME_END", 30);
-            TimeoutType = XmlHelper.PropertyEnum(credentials, "TIMEOUT_TYPE", TimeoutType.MinutesAfterEntry);
-            BeforeCloseMinutes = XmlHelper.Property(credentials, "BEFORE_CLOSE_MINUTES", 1);
-            TimeoutMinutes = XmlHelper.Property(credentials, "TIMEOUT_MINUTES", 1);
-            AtOpenDays = XmlHelper.Property(credentials, "AT_OPEN_DAYS", 1);
-            AtCloseDays = XmlHelper.Property(credentials, "AT_CLOSE_DAYS", 1);
-            DaysOfTest = XmlHelper.Property(credentials, "DAYS_OF_TEST", 1);
-            SkipDays = XmlHelper.Property(credentials, "SKIP_DAYS", 1);
-            ProfitTarget = XmlHelper.Property(credentials, "PROFIT_TARGET", 0.0);
-            TargetFilter = XmlHelper.Property(credentials, "TARGET_FILTER", "");
-            UseTargetFilter = XmlHelper.Property(credentials, "USE_TARGET_FILTER", false);
-            StopLoss = XmlHelper.Property(credentials, "STOP_LOSS", 0.0);
-            StopFilter = XmlHelper.Property(credentials, "STOP_FILTER", "");
-            UseStopFilter = XmlHelper.Property(credentials, "USE_STOP_FILTER", false);
-            StopLossWiggle = XmlHelper.Property(credentials, "STOP_LOSS_WIGGLE", false);
-            EntryCondition = XmlHelper.Property(credentials, "ENTRY_CONDITION", "");
-            ExitConditionType = XmlHelper.PropertyEnum(credentials, "EXIT_CONDITION_TYPE", ExitConditionType.None);
-            ExitConditionTrailingStop = XmlHelper.Property(credentials, "EXIT_CONDITION_TRAILING_STOP", 1.0);
-            ExitConditionAlert = XmlHelper.Property(credentials, "EXIT_CONDITION_ALERT", "");
-            Location = XmlHelper.PropertyEnum(credentials, "LOCATION", SelectedLocation.US);
-            RequestCsvFile = XmlHelper.Property(credentials, "REQUEST_CSV_FILE", true);
-            ColumnConfig = XmlHelper.PropertyEnum(credentials, "COLUMN_CONFIG", OddsMakerColumnConfiguration.Strategy);
+            SuccessDirectionUp = XmlHelper.Property(requestNode, "SUCCESS_DIRECTION_UP", true);
+            SuccessTypePercent = XmlHelper.Property(requestNode, "SUCCESS_TYPE_PERCENT", false);
+            SuccessMinMove = XmlHelper.Property(requestNode, "SUCCESS_MIN_MOVE", .01);
+            EntryTimeStart = XmlHelper.Property(requestNode, "ENTRY_TIME_START", 0);
+            EntryTimeEnd = XmlHelper.Property(requestNode, "ENTRY_TIME_END", 30);
+            TimeoutType = XmlHelper.PropertyEnum(requestNode, "TIMEOUT_TYPE", TimeoutType.MinutesAfterEntry);
+            BeforeCloseMinutes = XmlHelper.Property(requestNode, "BEFORE_CLOSE_MINUTES", 1);
+            TimeoutMinutes = XmlHelper.Property(requestNode, "TIMEOUT_MINUTES", 1);
+            AtOpenDays = XmlHelper.Property(requestNode, "AT_OPEN_DAYS", 1);
+            AtCloseDays = XmlHelper.Property(requestNode, "AT_CLOSE_DAYS", 1);
+            DaysOfTest = XmlHelper.Property(requestNode, "DAYS_OF_TEST", 1);
+            SkipDays = XmlHelper.Property(requestNode, "SKIP_DAYS", 1);
+            ProfitTarget = XmlHelper.Property(requestNode, "PROFIT_TARGET", 0.0);
+            TargetFilter = XmlHelper.Property(requestNode, "TARGET_FILTER", "");
+            UseTargetFilter = XmlHelper.Property(requestNode, "USE_TARGET_FILTER", false);
+            StopLoss = XmlHelper.Property(requestNode, "STOP_LOSS", 0.0);
+            StopFilter = XmlHelper.Property(requestNode, "STOP_FILTER", "");
+            UseStopFilter = XmlHelper.Property(requestNode, "USE_STOP_FILTER", false);
+            StopLossWiggle = XmlHelper.Property(requestNode, "STOP_LOSS_WIGGLE", false);
+            EntryCondition = XmlHelper.Property(requestNode, "ENTRY_CONDITION", "");
+            ExitConditionType = XmlHelper.PropertyEnum(requestNode, "EXIT_CONDITION_TYPE", ExitConditionType.None);
+            ExitConditionTrailingStop = XmlHelper.Property(requestNode, "EXIT_CONDITION_TRAILING_STOP", 1.0);
+            ExitConditionAlert = XmlHelper.Property(requestNode, "EXIT_CONDITION_ALERT", "");
+            Location = XmlHelper.PropertyEnum(requestNode, "LOCATION", SelectedLocation.US);
+            RequestCsvFile = XmlHelper.Property(requestNode, "REQUEST_CSV_FILE", true);
+            ColumnConfig = XmlHelper.PropertyEnum(requestNode, "COLUMN_CONFIG", OddsMakerColumnConfiguration.Strategy);
         }
         #endregion
     }

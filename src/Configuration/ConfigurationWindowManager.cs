@@ -759,22 +759,22 @@ namespace CyleNia.ZenbeLio.Configuration
             StringBuilder inProgress = new StringBuilder();
             foreach(char c in allTogether)
             {
-                bool keepGoing;
+                bool endsWord;
                 if (char.IsLetterOrDigit(c) || c == '.' || c == '«' || c == '»' || c == NO_BREAK_SPACE)
                 {
-                    keepGoing = false;
+                    endsWord = false;
                     inProgress.Append(c);
                 }
                 else if (c == '$' || c == '%' || c == '/' || c == '€')
                 {
-                    keepGoing = true;
+                    endsWord = true;
                     pieces.Add(char.ToString(c)); // make a copy of c as a string
                 }
                 else
                 {
-                    keepGoing = true;
+                    endsWord = true;
                 }
-                if (keepGoing)
+                if (endsWord)
                 {
                     AddInProgress(inProgress, pieces);
                 }

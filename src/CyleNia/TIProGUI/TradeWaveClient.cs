@@ -37,11 +37,11 @@ namespace CyleNia.TIProGUI
         {
             // Two rows are requested, but only the last row is read when the signal is built.
             int rowCount = 2;
-            int decimals = 24;
+            int extraRowCount = 24;
             string prototype = GetPrototype(requestModel, rowCount);
 
             //get data points
-            SingleGridRequest request = new SingleGridRequest(requestModel.Symbol.ToUpper(), prototype, rowCount, decimals, null, null, null, ConnectionMaster.SendManager, null, response =>
+            SingleGridRequest request = new SingleGridRequest(requestModel.Symbol.ToUpper(), prototype, rowCount, extraRowCount, null, null, null, ConnectionMaster.SendManager, null, response =>
             {
                 // Replies for other symbols or invalid replies are dropped silently, so a caller
                 // waiting on callBack gets no answer for them.
@@ -251,7 +251,7 @@ namespace CyleNia.TIProGUI
                             Dictionary<string, double> point = new Dictionary<string, double>();
                             for (int i = 0; i < headers.Length; i++)
                             {
-                                string headerValue = headers[i].ToString();
+                                string headerValue = headers[i];
                                 // A repeated header keeps its first parsed value and later columns
                                 // with that name are ignored.
                                 if (!point.ContainsKey(headerValue) && double.TryParse(csvReader[headers[i]], out double val))
@@ -281,7 +281,6 @@ namespace CyleNia.TIProGUI
         {
             ChartTimeframe timeframe = model.Timeframe;
             bool isIntraDay = (timeframe != ChartTimeframe.Daily && timeframe != ChartTimeframe.Weekly && timeframe != ChartTimeframe.Monthly);
-            int rCount = rowCount;
             string candleStickSize = timeframe.ShortName();
             // Extended hours are added only when the request asks for them; otherwise the offset
             // is zero.
@@ -293,7 +292,7 @@ namespace CyleNia.TIProGUI
             //create trade wave setting metrics
             if (TradeWaveSettings != null && TradeWaveSettings.Settings != null && TradeWaveSettings.Settings.Count > 0)
             {
-                foreach (TradeWaveSettingModel model2 in TradeWaveSettings.Settings)
+                foreach (TradeWaveSettingModel setting in TradeWaveSettings.Settings)
                 {
                     if (!string.IsNullOrEmpty(partialMetricColumns))
                     {
@@ -302,16 +301,16 @@ namespace CyleNia.TIProGUI
 
                     // Every configured setting contributes its fast and slow column pair,
                     // separated by spaces.
-                    partialMetricColumns += model2.GetFastGridRequestKey() + " " + model2.GetSlowGridRequestKey();
+                    partialMetricColumns += setting.GetFastGridRequestKey() + " " + setting.GetSlowGridRequestKey();
                 }
             }
 
             // Doubled braces are literal here because the text is concatenated, not passed through
             // string.Format.
             string dailyPrototype = "daily {{START {{current(\"start\")}}} {END {{current(\"end\")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}} " + partialMetricColumns + "} " +
-                "{row_count " + rCount.ToString() + partialPackArgs + " pack 1 candle_size " + candleStickSize + "}";
+                "{row_count " + rowCount.ToString() + partialPackArgs + " pack 1 candle_size " + candleStickSize + "}";
             string intradayPrototype = "intraday {{START {{current(\"start\")}}} {END {{current(\"end\")}}} {OPEN {{}}} {HIGH {{}}} {LOW {{}}} {CLOSE {{}}} " + partialMetricColumns + "} " +
-                "{row_count " + rCount.ToString() + partialPackArgs + " pack 1 minutes_per_candle " + timeframe.Minutes().ToString() + " start_offset " + startMinutes.ToString() + " end_offset " + endMinutes.ToString() + "}";
+                "{row_count " + rowCount.ToString() + partialPackArgs + " pack 1 minutes_per_candle " + timeframe.Minutes().ToString() + " start_offset " + startMinutes.ToString() + " end_offset " + endMinutes.ToString() + "}";
 
             string prototype = dailyPrototype;
             if (isIntraDay)
